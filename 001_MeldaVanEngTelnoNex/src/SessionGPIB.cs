@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using NationalInstruments.Visa;
+using System.Threading;
+using MeldaVan.Eng.NormeTro;
+using System.Management;
+
+namespace MeldaVan.Eng.TelnoNex
+{
+	public class SessionGPIB : Session
+	{
+		protected byte[] _GPIBBuffer;
+		protected GpibSession _Device;
+		protected byte EOS = 0x0A; // '\n'
+
+		public SessionGPIB(CommPort port)
+			: base(port)
+		{
+
+			// Any failure to build the session is ignored and leaves _Device null, so IsOpen then
+			// reports false and the methods that lock _Device throw.
+			try
+			{
+				// The address is cast to a byte first; board 0 with address 5 gives
+				// "GPIB0::primary 5::INSTR".
+				string str = string.Format("GPIB{0}::primary {1}::INSTR", port.Board, (byte)port.Address);
+				_Device = new GpibSession(str);
+
+				lock (_Device)
+				{
+					_Device.TimeoutMilliseconds = 1000;
+					_Device.ReaddressingEnabled = true;
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		public override void IOTimeout(double timeout)
+		{
+			// This takes seconds, unlike the millisecond defaults elsewhere: 2.5 becomes 2500 ms,
+			// and any fraction of a millisecond is dropped.
+			_Device.TimeoutMilliseconds = (int)(timeout * 1000.0);
+		}
+
+		protected override void Initialize()
+		{
+
+		}
+
+		public override void Open()
+		{
+		}
+
+		public override void Close()
+		{
+		}
+
+		public override bool IsOpen()
+		{
+			// This only tells whether a session object exists. Discard is the only way to make it
+			// false again.
+			if (_Device != null)
+				return true;
+
+			return false;
+		}
+
+		public override void Flush()
+		{
+			try
+			{
+				lock (_Device)
+				{
+					_Device.Clear();
+				}
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+		}
+
+		public override void Discard()
+		{
+			// After this, IsOpen returns false and any method that locks _Device throws, because a
+			// lock on null is not allowed.
+			_Device = null;
+		}
+
+		public override byte[] ReadBinary(int count, double timeout = 2000)
+		{
+			byte[] b = null;
+			try
+			{
+				lock (_Device)
+				{
+				}
+			}
+			catch (ThreadAbortException)
+			{
+				return null;
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+
+			return b;
+		}
+
+		public override int Write(byte ch)
+		{
+			byte[] array = { ch };
+			return (Write(array));
+		}
+
+		public override int Write(byte[] buff)
+		{
+			try
+			{
+				// The prefix is sent only to EMCENTERgpib ports. For example, a 2-character prefix
+				// and a 3-byte buffer give 5 bytes, with the buffer starting at offset 2.
+				byte[] array = System.Text.Encoding.UTF8.GetBytes(this.Port.Prefix);
+
+				// Only add the request prefix if working with an EMCenter
+				if (this.Port.Type == CommPort.PortType.EMCENTERgpib)
+				{
+					// Expand the prefix array by the required buffer size to append it correctly
+					Array.Resize(ref array, Port.Prefix.Length + buff.Length);
+					buff.CopyTo(array, Port.Prefix.Length);
+				}
+				else
+				{
+					Array.Resize(ref array, buff.Length);
+					buff.CopyTo(array, 0);
+				}
+
+				lock (_Device)
+				{
+				}
+			}
+			catch
+			{
+				// Failures are reported as -1, not thrown. On success the count is buff.Length and
+				// leaves out the prefix.
+				return -1;
+			}
+
+			return buff.Length;
+		}
+
+		public override int Write(string buff)
+		{
+			try
+			{
+				return 0;
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+		}
+
+		public override string ReadLine(double timeout = 2000)
+		{
+			string str = null;
+			try
+			{
+				lock (_Device)
+				{
+				}
+			}
+			catch (ThreadAbortException)
+			{
+				return null;
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+
+			return str;
+		}
+
+		public override string Query(string buffer, double timeout = 2000)
+		{
+			string str = null;
+			try
+			{
+				lock (_Device)
+				{
+				}
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+
+			return str;
+		}
+
+		public override bool Ping(double timeout = 2000)
+		{
+			return true;//EmContols do not have the Id? command
+		}
+
+		public override int BytesAvailable()
+		{
+			try
+			{
+				lock (_Device)
+				{
+				}
+
+				if (_GPIBBuffer != null)
+					return _GPIBBuffer.Length;
+
+				return 0;
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+		}
+
+		public override byte ReadByte()
+		{
+			// Only the first pending byte is returned and the rest are dropped. A null buffer
+			// means nothing is pending.
+			if (_GPIBBuffer != null)
+			{
+				byte temp = _GPIBBuffer[0];
+				_GPIBBuffer = null;
+
+				return temp;
+			}
+			else
+				throw new Exception("Error reading GPIB device");
+		}
+
+		public static List<CommPort> ScanForDevices()
+		{
+			return null;
+		}
+
+		static private void AddEMControlsToDeviceList(List<CommPort> deviceList, GpibSession device, int board)
+		{
+		}
+	}
+}
