@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using MeldaVan.Eng.TelnoNex;
+using Xunit;
+
+namespace TelnoNex.Tests
+{
+	public class AppConfigTests
+	{
+		[Fact]
+		public void FileListIsKeptAcrossRestartsAndLogIsWritten()
+		{
+			string name = "FlashWizardTests-" + Guid.NewGuid().ToString("N");
+			AppConfig.Init(name);
+			try
+			{
+				string flashFile = TestFiles.FlashFile();
+				Assert.Equal(0, AppConfig.AddFile(flashFile));
+				Assert.Equal(0, AppConfig.AddFile(flashFile));
+				Assert.True(AppConfig.AddFile(TestFiles.TempPath(".FSHW")) < 0);
+				Assert.True(AppConfig.AddFile(TestFiles.SRecordFile(TestFiles.S3(0, 1))) < 0);
+				Assert.Single(AppConfig.FlashFileCollection);
+
+				// A restart starts with an empty list and reads the saved one back.
+				AppConfig.FlashFileCollection.Clear();
+				AppConfig.Load();
+				Assert.Equal(Path.GetFullPath(flashFile), Assert.Single(AppConfig.FlashFileCollection).FullName);
+
+				AppConfig.RemoveFile(flashFile);
+				AppConfig.Load();
+				Assert.Empty(AppConfig.FlashFileCollection);
+
+				AppConfig.LogEntry("log marker " + name);
+				Assert.Contains("log marker " + name, File.ReadAllText(AppConfig.LogFileName));
+			}
+			finally
+			{
+				Directory.Delete(AppConfig.DataPath, true);
+			}
+		}
+	}
+}
