@@ -24,7 +24,7 @@ namespace MeldaVan.ValneLio
 
         protected static CommPort                   _Port           = null;
         protected static FlashEncoder               _CurrentEncoder = null;
-        protected static FlashDevice                _CurrentDevice  = null;
+        protected static Session                    _CurrentDevice  = null;
         protected static string                     _CurrentFileName= null;
         protected static bool                       _ProcessComplete= false;
 
@@ -200,7 +200,7 @@ namespace MeldaVan.ValneLio
             set { _CurrentEncoder = value; }
         }
 
-        public static FlashDevice CurrentDevice
+        public static Session CurrentDevice
         {
             get { return _CurrentDevice; }
 

@@ -566,6 +566,21 @@ namespace MeldaVan.ValneLio
                     case PRIVALINDeviceType.UPG_SATURN_ETHERNET_MODULE:
 						_UpgradeDevice = new UpgradeSaturn(this, new ShowProgressDelegate(ShowProgress), new DoneUpgradeDelegate(DeviceUpgradeState));
 						break;
+                    case PRIVALINDeviceType.UPG_DEMO_CHAMBER:
+						_UpgradeDevice = new UpgradeDemoChamber(this, new ShowProgressDelegate(ShowProgress), new DoneUpgradeDelegate(DeviceUpgradeState));
+						break;
+                    case PRIVALINDeviceType.UPG_DEMO_CHAMBER_CONTROLLER:
+						_UpgradeDevice = new UpgradeDemoController(this, new ShowProgressDelegate(ShowProgress), new DoneUpgradeDelegate(DeviceUpgradeState));
+						break;
+                    case PRIVALINDeviceType.UPG_CUSTOM_GATING_GENERATOR:
+						_UpgradeDevice = new UpgradeCustomGatingGen(this, new ShowProgressDelegate(ShowProgress), new DoneUpgradeDelegate(DeviceUpgradeState));
+						break;
+                    case PRIVALINDeviceType.UPG_CUSTOM_GATING_GENERATOR_CONTROLLER:
+						_UpgradeDevice = new UpgradeCustomGatingGenController(this, new ShowProgressDelegate(ShowProgress), new DoneUpgradeDelegate(DeviceUpgradeState));
+						break;
+                    case PRIVALINDeviceType.UPG_MONARK_POSITIONER_ETHERNET:
+						_UpgradeDevice = new UpgradeMonarkEther(this, new ShowProgressDelegate(ShowProgress), new DoneUpgradeDelegate(DeviceUpgradeState));
+						break;
                     // UPG_SWAMP_INTERFACE_MODULE and UPG_TROUBLESHOOTER also share one routine.
                     case PRIVALINDeviceType.UPG_SWAMP_INTERFACE_MODULE:
                     case PRIVALINDeviceType.UPG_TROUBLESHOOTER:
