@@ -23,8 +23,8 @@ namespace MeldaVan.Eng.TelnoNex
 			try
 			{
 				// The address is cast to a byte first; board 0 with address 5 gives
-				// "GPIB0::primary 5::INSTR".
-				string str = string.Format("GPIB{0}::primary {1}::INSTR", port.Board, (byte)port.Address);
+				// "GPIB0::5::INSTR".
+				string str = string.Format("GPIB{0}::{1}::INSTR", port.Board, (byte)port.Address);
 				_Device = new GpibSession(str);
 
 				lock (_Device)
@@ -40,9 +40,8 @@ namespace MeldaVan.Eng.TelnoNex
 
 		public override void IOTimeout(double timeout)
 		{
-			// This takes seconds, unlike the millisecond defaults elsewhere: 2.5 becomes 2500 ms,
-			// and any fraction of a millisecond is dropped.
-			_Device.TimeoutMilliseconds = (int)(timeout * 1000.0);
+			// Milliseconds, as for the other sessions; any fraction of a millisecond is dropped.
+			_Device.TimeoutMilliseconds = (int)timeout;
 		}
 
 		protected override void Initialize()
@@ -97,6 +96,7 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				lock (_Device)
 				{
+					b = _Device.RawIO.Read(count);
 				}
 			}
 			catch (ThreadAbortException)
@@ -140,6 +140,7 @@ namespace MeldaVan.Eng.TelnoNex
 
 				lock (_Device)
 				{
+					_Device.RawIO.Write(array);
 				}
 			}
 			catch
@@ -156,7 +157,7 @@ namespace MeldaVan.Eng.TelnoNex
 		{
 			try
 			{
-				return 0;
+				return Write(System.Text.Encoding.UTF8.GetBytes(buff));
 			}
 			catch (Exception)
 			{
@@ -171,6 +172,7 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				lock (_Device)
 				{
+					str = _Device.RawIO.ReadString().Split((char)EOS)[0];
 				}
 			}
 			catch (ThreadAbortException)
@@ -192,6 +194,8 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				lock (_Device)
 				{
+					Write(buffer);
+					str = ReadLine(timeout);
 				}
 			}
 			catch (Exception)
@@ -213,6 +217,8 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				lock (_Device)
 				{
+					if (_GPIBBuffer == null)
+						_GPIBBuffer = _Device.RawIO.Read();
 				}
 
 				if (_GPIBBuffer != null)
@@ -241,13 +247,42 @@ namespace MeldaVan.Eng.TelnoNex
 				throw new Exception("Error reading GPIB device");
 		}
 
+		/// <summary>
+		/// Never returns null. On error it logs the exception and returns the instruments found so
+		/// far.
+		/// </summary>
 		public static List<CommPort> ScanForDevices()
 		{
-			return null;
+			List<CommPort> deviceList = new List<CommPort>();
+
+			try
+			{
+				using (ResourceManager manager = new ResourceManager())
+				{
+					foreach (string resource in manager.Find("GPIB?*INSTR"))
+					{
+						GpibSession device = new GpibSession(resource);
+						AddEMControlsToDeviceList(deviceList, device, device.HardwareInterfaceNumber);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				AppConfig.LogEntry(ex);
+			}
+
+			return deviceList;
 		}
 
 		static private void AddEMControlsToDeviceList(List<CommPort> deviceList, GpibSession device, int board)
 		{
+			CommPort port = new CommPort();
+			port.Type = CommPort.PortType.GPIB;
+			port.Board = board;
+			port.Address = device.PrimaryAddress;
+			port.Description = device.ResourceName;
+			deviceList.Add(port);
+			AppConfig.LogEntry(string.Format("Found port: {0}", port));
 		}
 	}
 }
