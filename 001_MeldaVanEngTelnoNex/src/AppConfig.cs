@@ -39,12 +39,14 @@ namespace MeldaVan.Eng.TelnoNex
 
 		#region Methods
 		/// <summary>
-		/// Sets the data folder under the user's local application data and opens the log there.
+		/// Sets the data folder under the user's local application data, opens the log there and
+		/// reads the saved file list back.
 		/// </summary>
 		public static void Init(string name)
 		{
 			DataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), name) + Path.DirectorySeparatorChar;
 			_Log = new Log(DataPath, name + ".log");
+			Load();
 		}
 
 		/// <summary>

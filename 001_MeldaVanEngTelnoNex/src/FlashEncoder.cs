@@ -848,7 +848,7 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				byte[] buffer = ReadBuffer( stream );
 				DecodeBuffer( buffer );
-				return ( Encoding.ASCII.GetString( buffer ) );
+				return ( Encoding.UTF8.GetString( buffer ) );
 			}
 			catch ( ThreadAbortException )
 			{
@@ -1317,7 +1317,7 @@ namespace MeldaVan.Eng.TelnoNex
 			for ( uint addr = 0; addr < fileLen; addr += pagesize )
 			{
 				chksum = 0;
-				byte[] addrArr = BitConverter.GetBytes( addr );
+				byte[] addrArr = BitConverter.GetBytes( startAddr );
 				// Build S3-Record
 				writeBuf[ 0 ] = (byte) ( n_writeLen );
 				writeBuf[ 1 ] = addrArr[ 3 ];
@@ -1407,7 +1407,7 @@ namespace MeldaVan.Eng.TelnoNex
 				string Buf3List = null;
 				for ( uint addr = 0; addr < fileLen; addr += pageSize )
 				{
-					byte[] addrArr = BitConverter.GetBytes( addr );
+					byte[] addrArr = BitConverter.GetBytes( startAddr );
 					// Build S3-Record
 					writeBuf[ 0 ] = (byte) ( n_writeLen );
 					writeBuf[ 1 ] = addrArr[ 3 ];

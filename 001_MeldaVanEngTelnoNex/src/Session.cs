@@ -12,10 +12,6 @@ namespace MeldaVan.Eng.TelnoNex
 	{
 		#region Constants
 		protected const int BUFFERSIZE = 4096;
-		/// <summary>
-		/// Milliseconds.
-		/// </summary>
-		protected const double DEVICE_TIMEOUT = 2000;
 		#endregion
 
 		#region Private Members

@@ -172,7 +172,7 @@ namespace MeldaVan.Eng.TelnoNex
                 {
                     Flush();
                     Write(str);
-                    return ReadLine(DEVICE_TIMEOUT);
+                    return ReadLine(timeout);
                 }
                 catch (Exception)
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using NationalInstruments.Visa;
 using System.Threading;
@@ -96,7 +97,9 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				lock (_Device)
 				{
-					b = _Device.RawIO.Read(count);
+					// A message that BytesAvailable read ahead is returned first.
+					b = _GPIBBuffer ?? _Device.RawIO.Read(count);
+					_GPIBBuffer = null;
 				}
 			}
 			catch (ThreadAbortException)
@@ -172,7 +175,10 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				lock (_Device)
 				{
-					str = _Device.RawIO.ReadString().Split((char)EOS)[0];
+					// A message that BytesAvailable read ahead is returned first.
+					byte[] pending = _GPIBBuffer;
+					_GPIBBuffer = null;
+					str = (pending != null ? Encoding.ASCII.GetString(pending) : _Device.RawIO.ReadString()).Split((char)EOS)[0];
 				}
 			}
 			catch (ThreadAbortException)
@@ -234,12 +240,12 @@ namespace MeldaVan.Eng.TelnoNex
 
 		public override byte ReadByte()
 		{
-			// Only the first pending byte is returned and the rest are dropped. A null buffer
+			// The first pending byte is returned and the rest stay pending. A null buffer
 			// means nothing is pending.
 			if (_GPIBBuffer != null)
 			{
 				byte temp = _GPIBBuffer[0];
-				_GPIBBuffer = null;
+				_GPIBBuffer = _GPIBBuffer.Length > 1 ? _GPIBBuffer.Skip(1).ToArray() : null;
 
 				return temp;
 			}

@@ -36,8 +36,7 @@ namespace MeldaVan.ValneLio
                 }
                 using (System.IO.StreamWriter sw = new System.IO.StreamWriter(npcs))
                 {
-                    // Each argument goes on its own line; the server reads the whole message as
-                    // one path.
+                    // Each argument goes on its own line; the server adds each line as a file.
                     for (int i = 0; i < args.Length; i++)
                     {
                         sw.WriteLine(args[i]);

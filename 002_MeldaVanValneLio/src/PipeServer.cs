@@ -72,9 +72,8 @@ namespace MeldaVan.ValneLio
         /// </summary>
         public static void PipeServerThread()
         {
-            // Encoding.Default must also be what the client's StreamWriter decodes as, or
-            // non-ASCII paths arrive garbled.
-            Decoder decoder = System.Text.Encoding.Default.GetDecoder();
+            // UTF-8, as the client's StreamWriter writes it.
+            Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
             Byte[] buffer = new Byte[BufferSize];
             Char[] decodedChar = new Char[BufferSize];
             Int32 bytesSent = 0;
@@ -124,17 +123,16 @@ namespace MeldaVan.ValneLio
                     // If we have some data then show it
                     if (bytesSent > 0)
                     {
-                        // Trim removes the trailing newline; several arguments stay in one string
-                        // separated by newlines.
-                        String path = sb.ToString().Trim();
+                        // The client writes each argument on its own line.
+                        String[] paths = sb.ToString().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-                        Console.WriteLine(path);
+                        Console.WriteLine(sb.ToString());
 
                         // Take the message from the pipe and post it
                         // asynchronously on the MainThread
                         App.CurrentPage.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                         {
-                            AppConfig.AddFile(path);        // Treat the command line argument as a file path
+                            AppConfig.AddFiles(paths);      // Treat each command line argument as a file path
                         }));
                     }
                     // Tell the client we've done our bit

@@ -278,12 +278,13 @@ namespace MeldaVan.ValneLio
             String code;
             int retransmits = 0;
             List<SRecord> recordList = null;
-            // The running checksum and retransmit count are declared outside the module loop, so
-            // they carry over from one module to the next.
-            uint checkSum = UPGRADE_CHECKSUM_FEED;
+            // The retransmit count is declared outside the module loop, so it carries over from
+            // one module to the next; the checksum starts again for each module.
             DeviceID = String.Empty;
             foreach (DeviceInfo di in ModulesPresent)
             {
+                if (!di.Selected) continue;   // only the modules ticked in the module list
+                uint checkSum = UPGRADE_CHECKSUM_FEED;
                 // Upgrade each module that is registered
                 try
                 {
@@ -323,8 +324,8 @@ namespace MeldaVan.ValneLio
                         {
                             byte b = record.Data[i];
                             code += string.Format("{0:X2}", b);
-                            // This sums every data byte across all records, and its complement is
-                            // sent in the S9 end record.
+                            // This sums every data byte of this module's records, and its
+                            // complement is sent in the S9 end record.
                             checkSum += b;
                         }
                         UInt32 recordChecksum = CheckSum(code, 0);

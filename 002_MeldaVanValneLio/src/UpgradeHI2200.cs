@@ -149,7 +149,7 @@ namespace MeldaVan.ValneLio
 
 
 		/// <summary>
-		/// Sends DLE then the command byte and checks byte [1] of the reply for ACK. Returns 1 on
+		/// Sends DLE then the command byte and checks byte [8] of the reply for ACK. Returns 1 on
 		/// ACK and 0 on NAK, timeout (four 500 ms polls) or error.
 		/// </summary>
 		protected int SendCommand(HI2200Command pucCommand)
@@ -167,7 +167,7 @@ namespace MeldaVan.ValneLio
 				{
 					int bytesInBuffer = _Session.BytesAvailable();
 
-					if (bytesInBuffer < 2)
+					if (bytesInBuffer < 9)
                     {
 						Thread.Sleep(500);
 						continue;
@@ -191,7 +191,7 @@ namespace MeldaVan.ValneLio
 					// 0x00, 0x58, 0x0a, 0x03,
 					// 0x15, 0x5f
 
-					if (rawData[1] == (byte)HI2200Command.ACK)
+					if (rawData[8] == (byte)HI2200Command.ACK)
 					{
 						return 1;
 					}
@@ -332,7 +332,7 @@ namespace MeldaVan.ValneLio
 
 					try
 					{
-						retry = false;
+						retry = true;
 						_ShowProgress(this, percentDone += 10.0, strLabel, string.Empty);
 						// send the ping
 						if ((Ping()) == 1)

@@ -1487,8 +1487,7 @@ namespace MeldaVan.ValneLio
 
                         checkOutRecord = MBVFirmwareReadScratchpad();
 
-                        // Read-back records are compared with ==, so a match depends on how
-                        // SRecord defines equality.
+                        // Read-back records are compared by value: the same address and data bytes.
                         if (record == checkOutRecord)
                         {
                             ret = 0;

@@ -411,20 +411,20 @@ namespace MeldaVan.ValneLio
 
                     cmd = string.Format("Ring{0}:*IDN?\n", Ring);
                     string starIDN = _Session.Query(cmd, 1000).Trim();
-                    // An exact match of file and running versions counts as success; any
-                    // difference hands over to the next box as a cancelled result.
+                    // An exact match of file and running versions counts as success and hands over
+                    // to the next box; any difference ends the upgrade as failed.
                     if (App.FlashFile.FirmwareVersion == installedVersion)
                     {
                         response = string.Format("Upgrade Complete: {0}", starIDN.Trim());
                         AppConfig.LogEntry(response);
-                        _DeviceUpgradeState(this, TaskState.Done, response, string.Empty);
+                        UpgradeNextSwitchBox(Ring, TaskState.Done);
                     }
                     else
                     {
                         response = String.Format("Flash file firmware version {0} different from current running version {1}",
                                                     App.FlashFile.FirmwareVersion, installedVersion);
                         AppConfig.LogEntry(response);
-                        UpgradeNextSwitchBox(Ring, TaskState.Cancel);
+                        _DeviceUpgradeState(this, TaskState.Error, response, string.Empty);
                     }
                 }
                 else

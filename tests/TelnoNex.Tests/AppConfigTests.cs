@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using MeldaVan.Eng.TelnoNex;
 using Xunit;
 
@@ -36,6 +37,31 @@ namespace TelnoNex.Tests
 			finally
 			{
 				Directory.Delete(AppConfig.DataPath, true);
+			}
+		}
+
+		[Fact]
+		public void InitReadsTheSavedListBeforeFilesAreAdded()
+		{
+			string name = "FlashWizardTests-" + Guid.NewGuid().ToString("N");
+			string dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), name);
+			string saved = Path.GetFullPath(TestFiles.FlashFile());
+			string added = Path.GetFullPath(TestFiles.FlashFile());
+			Directory.CreateDirectory(dataPath);
+			File.WriteAllLines(Path.Combine(dataPath, "FlashFiles.txt"), new[] { saved });
+			AppConfig.FlashFileCollection.Clear();
+			try
+			{
+				AppConfig.Init(name);
+				AppConfig.AddFile(added);
+
+				Assert.Equal(new[] { saved, added }, AppConfig.FlashFileCollection.Select(file => file.FullName));
+				Assert.Equal(new[] { saved, added }, File.ReadAllLines(Path.Combine(dataPath, "FlashFiles.txt")));
+			}
+			finally
+			{
+				AppConfig.FlashFileCollection.Clear();
+				Directory.Delete(dataPath, true);
 			}
 		}
 	}

@@ -23,9 +23,9 @@ namespace TelnoNex.Tests
 				Assert.Equal(PRIVALINDeviceType.UPG_NSI_2303, fe.DeviceType);
 				Assert.Equal(0x2303u, fe.PCA);
 				Assert.Equal(0x77u, fe.HostBoard);
-				Assert.Equal("Label 2303", fe.Label);
+				Assert.Equal("Gerät 5µs", fe.Label);
 				Assert.Equal(2.15, fe.FirmwareVersion, 6);
-				Assert.Equal("Comments", fe.Comments);
+				Assert.Equal("±0.5 dB", fe.Comments);
 				Assert.Equal("2.15: history", fe.RevisionHistory);
 			}
 			Assert.Equal(new uint[] { 0x1000, 0x1004 }, encoder.RecordList.Select(r => r.Address));
@@ -75,6 +75,15 @@ namespace TelnoNex.Tests
 			Assert.Equal(expected, all);
 			Assert.Equal(0x1000u, encoder.StartAddress);
 			Assert.Equal(0x1030u, encoder.EndAddress);
+
+			// A page read back is a new object with the same address and bytes.
+			SRecord page = encoder.RecordList[1];
+			SRecord copy = new SRecord { Address = page.Address, Data = (byte[])page.Data.Clone() };
+			Assert.True(page == copy);
+			Assert.Equal(page.GetHashCode(), copy.GetHashCode());
+			copy.Data[5] ^= 0x01;
+			Assert.True(page != copy);
+			Assert.False(page.Equals(new SRecord { Address = 0x1020, Data = page.Data }));
 		}
 
 		[Fact]
@@ -90,6 +99,13 @@ namespace TelnoNex.Tests
 			Assert.Contains("#DEVICE:" + (int)PRIVALINDeviceType.UPG_NSI_2303, webLines);
 			var records = sLines.Where(l => l.StartsWith("S3")).Concat(webLines.Where(l => l.StartsWith("E3"))).ToList();
 			Assert.Equal(7, records.Count);
+			Assert.Equal(new[] { "00002000", "00002010", "00002020" }, webLines.Where(l => l.StartsWith("E3")).Select(l => l.Substring(4, 8)));
+
+			string sFile = TestFiles.TempPath(".s19");
+			File.WriteAllLines(sFile, sLines);
+			FlashEncoder encoder = new FlashEncoder();
+			encoder.LoadSRecords(sFile);
+			Assert.Equal(new uint[] { 0x2000, 0x2010, 0x2020, 0x2020 }, encoder.RecordList.Select(r => r.Address));
 			foreach (string line in records)
 			{
 				int sum = 0;

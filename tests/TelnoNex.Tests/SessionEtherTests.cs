@@ -52,6 +52,9 @@ namespace TelnoNex.Tests
 			{
 				Exception ex = Assert.Throws<Exception>(() => session.Query("MUTE?\n", 500));
 				Assert.Contains("timeout", ex.Message);
+
+				// The reply comes after 3 s, past the 2 s default.
+				Assert.Equal("LATE", session.Query("SLOW?\n", 6000));
 			}
 			finally
 			{

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Text;
 using MeldaVan.Eng.TelnoNex;
 using Xunit;
 
@@ -20,6 +21,18 @@ namespace TelnoNex.Tests
 			{
 				Session session = CommPort.CreateSession(new CommPort { Type = CommPort.PortType.GPIB, Board = 0, Address = 5 });
 				Assert.Equal("MeldaVan,2303,1.05", session.Query("*IDN?\n"));
+
+				// What BytesAvailable reads ahead is what the next reads return.
+				session.Write("LINE?");
+				Assert.Equal(6, session.BytesAvailable());
+				Assert.Equal("READY", session.ReadLine());
+				session.Write("LINE?");
+				int count = session.BytesAvailable();
+				byte[] bytes = new byte[count];
+				for (int i = 0; i < count; i++)
+					bytes[i] = session.ReadByte();
+				Assert.Equal(Encoding.ASCII.GetBytes("READY\n"), bytes);
+				Assert.ThrowsAny<Exception>(() => session.ReadByte());
 
 				session.IOTimeout(300);
 				Stopwatch watch = Stopwatch.StartNew();

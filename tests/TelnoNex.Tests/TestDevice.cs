@@ -2,13 +2,14 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace TelnoNex.Tests
 {
 	/// <summary>
-	/// A device on 127.0.0.1 that answers "*IDN?" with its identity, "LINE?" with a line and
-	/// "BIN?" with four bytes, and says nothing to anything else. What it receives is added to
+	/// A device on 127.0.0.1 that answers "*IDN?" with its identity, "LINE?" with a line,
+	/// "BIN?" with four bytes and "SLOW?" with a line after 3 s, and says nothing to anything else. What it receives is added to
 	/// received, when given.
 	/// </summary>
 	static class TestDevice
@@ -38,6 +39,11 @@ namespace TelnoNex.Tests
 							reply = Encoding.ASCII.GetBytes("READY\n");
 						else if (text.Contains("BIN?"))
 							reply = new byte[] { 0x06, 0x00, 0xFF, 0x15 };
+						else if (text.Contains("SLOW?"))
+						{
+							Thread.Sleep(3000);
+							reply = Encoding.ASCII.GetBytes("LATE\n");
+						}
 						if (reply != null)
 							stream.Write(reply, 0, reply.Length);
 					}

@@ -40,7 +40,7 @@ namespace TelnoNex.Tests
 		{
 			string path = TempPath(".FSHW");
 			new FlashEncoder().CreateFlashFileFromSFile(SRecordFile(S3(0x1000, 1, 2, 3, 4), S3(0x1004, 5, 6)), path,
-				PRIVALINDeviceType.UPG_NSI_2303, "Label 2303", "2.15", "Comments", "2.15: history", 0x2303, 0x77);
+				PRIVALINDeviceType.UPG_NSI_2303, "Gerät 5µs", "2.15", "±0.5 dB", "2.15: history", 0x2303, 0x77);
 			return path;
 		}
 	}
