@@ -9,8 +9,8 @@ namespace TelnoNex.Tests
 {
 	/// <summary>
 	/// A device on 127.0.0.1 that answers "*IDN?" with its identity, "LINE?" with a line,
-	/// "BIN?" with four bytes and "SLOW?" with a line after 3 s, and says nothing to anything else. What it receives is added to
-	/// received, when given.
+	/// "BIN?" with four bytes and "SLOW?" with a line after 3 s, and says nothing to anything
+	/// else. What it receives is added to received, when given.
 	/// </summary>
 	static class TestDevice
 	{
