@@ -929,7 +929,7 @@ namespace MeldaVan.Eng.TelnoNex
 				// Zero out the beta byte.  Any official version is higher then its
 				// beta version.
 				version2 &= 0xFFFFFF00;
-				if ( version1 > version2 )
+				if ( version1 >= version2 )
 				{
 					return ( 1 );
 				}
@@ -1121,7 +1121,7 @@ namespace MeldaVan.Eng.TelnoNex
 				{
 					SRecord rec = _Records[ i ];
 					EncodeWriteBuffer( rec.Address, stream );
-					EncodeWriteBuffer( rec.Data, stream );
+					EncodeWriteBuffer( (byte[]) rec.Data.Clone(), stream );
 				}
 				stream.Write( _WriteCRC );
 			}
@@ -1295,7 +1295,7 @@ namespace MeldaVan.Eng.TelnoNex
 
 				// Pad to an even multiple of pagesize
 				long baseLen = binaryReader.BaseStream.Length;
-				fileLen = baseLen / pagesize + 1;
+				fileLen = ( baseLen + pagesize - 1 ) / pagesize;
 				fileLen *= pagesize;
 				buffer = new byte[ fileLen ];
 				for ( int i = 0; i < baseLen; i++ )
@@ -1386,7 +1386,7 @@ namespace MeldaVan.Eng.TelnoNex
 
 					// Pad to an even multiple of pagesize
 					long baseLen = binaryReader.BaseStream.Length;
-					fileLen = baseLen / pageSize + 1;
+					fileLen = ( baseLen + pageSize - 1 ) / pageSize;
 					fileLen *= pageSize;
 					buffer = new byte[ fileLen ];
 					for ( int i = 0; i < baseLen; i++ )
@@ -1437,8 +1437,9 @@ namespace MeldaVan.Eng.TelnoNex
 					startAddr += pageSize;
 				}
 			}
-			catch
+			catch ( Exception ex )
 			{
+				AppConfig.LogEntry( ex );
 				return ( null );
 			}
 			return ( S_lines );

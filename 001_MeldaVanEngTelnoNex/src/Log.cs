@@ -78,10 +78,16 @@ namespace MeldaVan.Eng.TelnoNex
 						sw = File.CreateText(LogFileName);
 					else
 						sw = File.AppendText(LogFileName);
-					string dt = DateTime.Now.ToString("yyyy/MM/dd, HH:mm:ss, ", CultureInfo.InvariantCulture);
-					sw.WriteLine(dt + msg);
-					sw.Flush();
-					sw.Close();
+					try
+					{
+						string dt = DateTime.Now.ToString("yyyy/MM/dd, HH:mm:ss, ", CultureInfo.InvariantCulture);
+						sw.WriteLine(dt + msg);
+						sw.Flush();
+					}
+					finally
+					{
+						sw.Close();
+					}
 				}
 			}
 			catch { }

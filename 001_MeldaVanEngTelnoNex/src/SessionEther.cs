@@ -62,11 +62,8 @@ namespace MeldaVan.Eng.TelnoNex
             {
                 if (_TCPClient != null)
                 {
-                    if (_TCPClient.Connected == true)
-                    {
-                        _TCPClient.Close();
-                        _NetStream.Close();
-                    }
+                    _TCPClient.Close();
+                    _NetStream.Close();
                 }
             }
             catch (Exception /*ex*/) { }
@@ -159,6 +156,7 @@ namespace MeldaVan.Eng.TelnoNex
                 }
                 Thread.Sleep(1);
             } while (timeElapsedMs < timeout);
+            if (nTotal < count) throw new Exception("Read timeout");
             return buffer;
         }
 
@@ -231,6 +229,7 @@ namespace MeldaVan.Eng.TelnoNex
                     catch
                     {
                         retries--;
+                        if (retries == 0) throw;
                     }
                 } while (retries > 0);
                 return 0;
@@ -274,7 +273,7 @@ namespace MeldaVan.Eng.TelnoNex
                 }
                 catch
                 {
-                    //ignore
+                    throw;
                 }
                 Thread.Sleep(1);
             } while (timeElapsedMs <= timeout);
@@ -287,23 +286,25 @@ namespace MeldaVan.Eng.TelnoNex
             try
             {
                 // ******************************************************************
-                Ping pingSender = new Ping();
-                PingOptions pingOptions = new PingOptions();
-                pingOptions.DontFragment = true;
-                string data = "Contoso Flash Upgrade - Ping";
-                byte[] buff = Encoding.ASCII.GetBytes(data);
-
-
-                // ******************************************************************
-                PingReply reply = pingSender.Send(this.Port.Name, (int)timeout, buff, pingOptions);
-                if (reply.Status == IPStatus.Success)
+                using (Ping pingSender = new Ping())
                 {
-                    Console.WriteLine("Address: {0}", reply.Address.ToString());
-                    Console.WriteLine("RoundTrip time: {0}", reply.RoundtripTime);
-                    Console.WriteLine("Time to live: {0}", reply.Options.Ttl);
-                    Console.WriteLine("Don't fragment: {0}", reply.Options.DontFragment);
-                    Console.WriteLine("Buffer size: {0}", reply.Buffer.Length);
-                    return true;
+                    PingOptions pingOptions = new PingOptions();
+                    pingOptions.DontFragment = true;
+                    string data = "Contoso Flash Upgrade - Ping";
+                    byte[] buff = Encoding.ASCII.GetBytes(data);
+
+
+                    // ******************************************************************
+                    PingReply reply = pingSender.Send(this.Port.Name, (int)timeout, buff, pingOptions);
+                    if (reply.Status == IPStatus.Success)
+                    {
+                        Console.WriteLine("Address: {0}", reply.Address.ToString());
+                        Console.WriteLine("RoundTrip time: {0}", reply.RoundtripTime);
+                        Console.WriteLine("Time to live: {0}", reply.Options.Ttl);
+                        Console.WriteLine("Don't fragment: {0}", reply.Options.DontFragment);
+                        Console.WriteLine("Buffer size: {0}", reply.Buffer.Length);
+                        return true;
+                    }
                 }
             }
             catch
@@ -328,12 +329,15 @@ namespace MeldaVan.Eng.TelnoNex
 
                 // ******************************************************************
                 _DeviceList.Clear();
+                List<Thread> threads = new List<Thread>();
                 foreach (EtherBoard ether in _LocatorList)
                 {
                     _LocatorThread = new Thread(LocatorThread) { Name = "Contoso BoardPCA EtherBoard Thread" };
                     _LocatorThread.Start(ether);
+                    threads.Add(_LocatorThread);
                 }
                 Thread.Sleep(750);
+                threads.ForEach(thread => thread.Join());
             }
             catch
             {
@@ -345,6 +349,7 @@ namespace MeldaVan.Eng.TelnoNex
         protected static void LocatorThread(object obj)
         {
             EtherBoard locator = (EtherBoard)obj;
+            Socket sock = null;
             try
             {
                 // ******************************************************************
@@ -353,7 +358,7 @@ namespace MeldaVan.Eng.TelnoNex
 
                 // ******************************************************************
                 byte[] buff = new byte[256];
-                Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
+                sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
                 {
                     EnableBroadcast = true,
                     MulticastLoopback = false
@@ -404,7 +409,8 @@ namespace MeldaVan.Eng.TelnoNex
                             port.Description = Encoding.ASCII.GetString(buff, 19, i);
                             port.Type = CommPort.PortType.ETHER;
                             port.Address = DEVICE_PORT;
-                            _DeviceList.Add(port);
+                            lock (_DeviceList)
+                                _DeviceList.Add(port);
                             AppConfig.LogEntry(string.Format("Found port: {0}", port));
                         }
                         timeStartTime = DateTime.Now;
@@ -417,6 +423,10 @@ namespace MeldaVan.Eng.TelnoNex
             catch (Exception ex)
             {
                 AppConfig.LogEntry(ex);
+            }
+            finally
+            {
+                if (sock != null) sock.Close();
             }
         }
 

@@ -19,8 +19,7 @@ namespace MeldaVan.Eng.TelnoNex
 			: base(port)
 		{
 
-			// Any failure to build the session is ignored and leaves _Device null, so IsOpen then
-			// reports false and the methods that lock _Device throw.
+			// A failure to build the session is thrown to the caller.
 			try
 			{
 				// The address is cast to a byte first; board 0 with address 5 gives
@@ -34,8 +33,9 @@ namespace MeldaVan.Eng.TelnoNex
 					_Device.ReaddressingEnabled = true;
 				}
 			}
-			catch
+			catch (Exception)
 			{
+				throw;
 			}
 		}
 
