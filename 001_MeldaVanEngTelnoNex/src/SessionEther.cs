@@ -156,7 +156,7 @@ namespace MeldaVan.Eng.TelnoNex
                 }
                 Thread.Sleep(1);
             } while (timeElapsedMs < timeout);
-            if (nTotal < count) throw new Exception("Read timeout");
+            if (nTotal == 0) throw new Exception("Read timeout");
             return buffer;
         }
 

@@ -138,8 +138,10 @@ namespace MeldaVan.ValneLio
 
 
             }
-            catch
+            catch (Exception ex)
             {
+                AppConfig.LogEntry(ex);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             try

@@ -261,18 +261,18 @@ namespace MeldaVan.ValneLio
 		{
 			try
 			{
-				// Every Upgrade flag is cleared first, so after Cancel the caller's array selects
-				// no boxes.
-				for (int index = 0; index < this.RingCount; ++index)
-				{
-					this.RingSwitchBoxes[index].Upgrade = false;
-				}
-
 				if (this.RingThread != null)
 				{
 					this.RingThread.Abort();
 					this.RingThread.Join();
 					this.RingThread = null;
+				}
+
+				// Every Upgrade flag is cleared once the polling thread has stopped, so after
+				// Cancel the caller's array selects no boxes.
+				for (int index = 0; index < this.RingCount; ++index)
+				{
+					this.RingSwitchBoxes[index].Upgrade = false;
 				}
 				this.Close();
 			}

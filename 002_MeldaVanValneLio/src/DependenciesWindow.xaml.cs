@@ -28,11 +28,11 @@ namespace MeldaVan.ValneLio
         {
             List<String> dllList = new List<String>
             { 
-                "NationalInstruments.Common.dll, Version=13.0.40.188, Culture=neutral, PublicKeyToken=dc6ad606294fc298",
-                "NationalInstruments.Common.Native.dll, Version=13.0.40.188, Culture=neutral, PublicKeyToken=dc6ad606294fc298",
-                "NationalInstruments.MStudioCLM.dll, Version=13.0.40.188, Culture=neutral, PublicKeyToken=dc6ad606294fc298",
-                "NationalInstruments.NI4882.dll",
-                "NationalInstruments.NiLmClientDLL.dll"
+                "NationalInstruments.Common, Version=13.0.40.188, Culture=neutral, PublicKeyToken=dc6ad606294fc298",
+                "NationalInstruments.Common.Native, Version=13.0.40.188, Culture=neutral, PublicKeyToken=dc6ad606294fc298",
+                "NationalInstruments.MStudioCLM, Version=13.0.40.188, Culture=neutral, PublicKeyToken=dc6ad606294fc298",
+                "NationalInstruments.NI4882",
+                "NationalInstruments.NiLmClientDLL"
             };
             String dll = null;
             try

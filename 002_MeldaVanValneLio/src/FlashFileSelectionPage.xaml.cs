@@ -537,15 +537,10 @@ namespace MeldaVan.ValneLio
                         foreach (String fileName in FileNames)
                         {
                             // Uppercasing makes the check case-insensitive. The match is on a
-                            // substring, so ".FSHW" anywhere in the path counts.
+                            // substring, so ".FSHW" anywhere in the path counts. Only the drop
+                            // effect is set here; Drop adds the file.
                             if (fileName.ToUpper().Contains(".FSHW"))
                             {
-                                // This adds the file already while the drag enters the list,
-                                // before any drop, and stops at the first matching file.
-                                if (AppConfig.AddFile(fileName) < 0)
-                                {
-                                    throw new Exception(String.Format(_LoadErrorMsg, fileName));
-                                }
                                 e.Effects = DragDropEffects.Move;
                                 return;
                             }
@@ -579,7 +574,7 @@ namespace MeldaVan.ValneLio
                     {
                         foreach (String fileName in FileNames)
                         {
-                            // Unlike DragEnter, this handler only sets the drop effect and adds
+                            // As in DragEnter, this handler only sets the drop effect and adds
                             // nothing.
                             if (fileName.ToUpper().Contains(".FSHW"))
                             {
@@ -625,11 +620,13 @@ namespace MeldaVan.ValneLio
         {
             try
             {
-                // _FlashFilePath came from the URL segment, so the .FSHW check runs again here. A
-                // cancelled or failed download (e.Error) is not checked before AddFile.
-                if (_FlashFilePath.ToUpper().Contains(".FSHW"))
+                // The path comes with this download (UserState) and from the URL segment, so the
+                // .FSHW check runs again here. A cancelled or failed download is not added.
+                String fileName = (String)e.UserState;
+                if (e.Error != null || e.Cancelled)
+                    throw e.Error ?? new Exception(String.Format(_LoadErrorMsg, fileName));
+                if (fileName.ToUpper().Contains(".FSHW"))
                 {
-                    String fileName = _FlashFilePath;
                     if (AppConfig.AddFile(fileName) < 0)
                     {
                         throw new Exception(String.Format(_LoadErrorMsg, fileName));
@@ -640,8 +637,8 @@ namespace MeldaVan.ValneLio
                     StoreFlashFileList();
                 }
 
-                // Not reached when AddFile fails, so the progress bar stays visible after an
-                // error.
+                // Not reached when the download or AddFile fails, so the progress bar stays
+                // visible after an error.
                 pbProgressBar.Visibility = System.Windows.Visibility.Collapsed;
             }
             catch (Exception ex)
@@ -668,7 +665,7 @@ namespace MeldaVan.ValneLio
                 pbProgressBar.Visibility = System.Windows.Visibility.Visible;
                 // The download runs asynchronously. DownloadComplete adds the file to the list
                 // when it finishes.
-                myWebClient.DownloadFileAsync(new Uri(uriLink), _FlashFilePath);
+                myWebClient.DownloadFileAsync(new Uri(uriLink), _FlashFilePath, _FlashFilePath);
             }
             catch (Exception ex)
             {
@@ -757,9 +754,10 @@ namespace MeldaVan.ValneLio
                     byte[] contentBytes = new byte[contentStream.Length];
                     contentStream.Position = 0;
                     contentStream.Read(contentBytes, 0, (int)contentStream.Length);
-                    FileStream outStream = new FileStream(CurrentFileName, FileMode.Create);
-                    outStream.Write(contentBytes, 0, contentBytes.Length);
-                    outStream.Close();
+                    using (FileStream outStream = new FileStream(CurrentFileName, FileMode.Create))
+                    {
+                        outStream.Write(contentBytes, 0, contentBytes.Length);
+                    }
 
                     // Dropped content is always written to disk first, but only a name containing
                     // .FSHW is added to the list.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using MeldaVan.Eng.TelnoNex;
@@ -40,28 +41,29 @@ namespace MeldaVan.ValneLio
                 // stop this one at once.
                 _Abort = false;
 
-                // The whole read runs on the UI thread through the dispatcher, because tbLogText
-                // can only be touched there. The background thread only queues the work, so
-                // _LoadThread stays null and the Abort in ButtonClose_Click is never reached.
+                // The read runs on this background thread; only the finished text is set on the
+                // UI thread through the dispatcher, because tbLogText can only be touched there.
+                // _LoadThread stays null, so the Abort in ButtonClose_Click is never reached.
+                StringBuilder text = new StringBuilder();
+                using (StreamReader stream = new StreamReader(AppConfig.LogFileName))
+                {
+                    int lineNumber = 1;
+                    string line;
+                    // _Abort is checked before each line so that a Close can end a long
+                    // read early.
+                    while ((_Abort == false) && ((line = stream.ReadLine()) != null))
+                    {
+                        // Lines are numbered from 1 and padded to four digits, so line 7
+                        // shows as "0007: text".
+                        text.AppendFormat("{0:D4}: {1}\n", lineNumber++, line);
+                    }
+                }
+
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
                     try
                     {
-                        tbLogText.Text = string.Empty;
-
-                        using (StreamReader stream = new StreamReader(AppConfig.LogFileName))
-                        {
-                            int lineNumber = 1;
-                            string line;
-                            // _Abort is checked before each line so that a Close can end a long
-                            // read early.
-                            while ((_Abort == false) && ((line = stream.ReadLine()) != null))
-                            {
-                                // Lines are numbered from 1 and padded to four digits, so line 7
-                                // shows as "0007: text".
-                                tbLogText.AppendText(string.Format("{0:D4}: {1}\n", lineNumber++, line));
-                            }
-                        }
+                        tbLogText.Text = text.ToString();
                     }
                     catch (Exception e)
                     {

@@ -144,6 +144,12 @@ namespace MeldaVan.ValneLio
                 // Any pipe error ends the listener for the rest of the run; it is only logged.
                 AppConfig.LogEntry(ex);
             }
+            finally
+            {
+                // The server stream is closed however the listener ends, so the pipe handle is freed.
+                if (PipeStream != null)
+                    PipeStream.Dispose();
+            }
         }
     }
 }

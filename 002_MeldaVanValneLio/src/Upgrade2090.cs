@@ -370,7 +370,7 @@ namespace MeldaVan.ValneLio
             uint holding = 0;
             int state = 0;
             // Four input symbols give three output bytes, carried in holding at shifts of 0, 6, 4
-            // and 2 bits. inLength shrinks by one for each byte written.
+            // and 2 bits.
             int inCount = 1;  //Skip first 0xFF
             int outCount = 0;
             int inLength = inBuffer.Length;
@@ -390,7 +390,6 @@ namespace MeldaVan.ValneLio
                             outBuffer[outCount] = (byte)(holding & 0xFF);
 
                             outCount++;
-                            inLength--;
                             holding = (holding >> 8);
                             break;
                         case 2:
@@ -398,7 +397,6 @@ namespace MeldaVan.ValneLio
                             outBuffer[outCount] = (byte)(holding & 0xFF);
 
                             outCount++;
-                            inLength--;
                             holding = (holding >> 8);
                             break;
                         case 3:
@@ -406,7 +404,6 @@ namespace MeldaVan.ValneLio
                             outBuffer[outCount] = (byte)(holding & 0xFF);
 
                             outCount++;
-                            inLength--;
                             state = -1;
                             break;
                     }
@@ -725,6 +722,7 @@ namespace MeldaVan.ValneLio
 
                 // Waits up to about 100 polls for any reply while the device writes flash. Read
                 // errors are ignored.
+                readValues = null;
                 for (int i = 0; i < 100; i++)
                 {
                     if (!_UpgradeRunning)

@@ -174,7 +174,7 @@ namespace MeldaVan.ValneLio
                                 if (App.FlashFile.DevInfo.HostPCA != App.FlashFile.HostBoard)
                                 {
                                     throw new Exception(String.Format("The flash file is incompatible with the device's HostBoard.\n" +
-                                        "The firmare is set to run with the motherboard PCA{0:D6} while the device PCA = {1:D6}", devicePCA, App.FlashFile.DevInfo.HostPCA));
+                                        "The firmare is set to run with the motherboard PCA{0:D6} while the device PCA = {1:D6}", App.FlashFile.HostBoard, App.FlashFile.DevInfo.HostPCA));
                                 }
 
                             }

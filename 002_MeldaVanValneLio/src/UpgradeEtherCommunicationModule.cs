@@ -134,7 +134,7 @@ namespace MeldaVan.ValneLio
                     if (MessageBox.Show(s, "Question", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                     {
                         // Declining a mismatched device is reported as an abort.
-                        _DeviceUpgradeState(this, TaskState.ABORTED, "Firmware up-to-date.", string.Empty);
+                        _DeviceUpgradeState(this, TaskState.ABORTED, "Firmware upgrade aborted.", string.Empty);
                         return;
                     }
                     CanUpgrade = true;

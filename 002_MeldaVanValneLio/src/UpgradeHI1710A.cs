@@ -50,7 +50,7 @@ namespace MeldaVan.ValneLio
 				_Session.BaudRate = 9600;
 
 				// check if device is present and powered
-				strResult = _Session.Query("*IDN?\n", 2000.0).Trim();
+				strResult = _Session.Query("*IDN?\n", 2000.0)?.Trim();
 				if (strResult == null)
 				{
 					throw new Exception(string.Format("Please check if the {0} is powered up and connected.", DeviceName));
@@ -540,7 +540,7 @@ namespace MeldaVan.ValneLio
 
 					try
 					{
-						retry = false;
+						retry = true;
 						test = "Negotiating with device.";
 						_ShowProgress(this, percentDone += 10.0, test, string.Empty);
 
@@ -550,6 +550,7 @@ namespace MeldaVan.ValneLio
 						if (strResponse != null
 							&& strResponse.IndexOf("READY") >= 0)
 						{
+							retry = false;
 							break;
 						}
 					}
@@ -561,8 +562,8 @@ namespace MeldaVan.ValneLio
 					percentDone %= 100;
 				}
 
-				// retry is true only if the last attempt threw. A non-READY reply without an
-				// exception does not cause a Ping or an error.
+				// retry is true unless an attempt got READY; then a Ping must succeed or the
+				// upgrade stops with an error.
 				if (retry)
 				{
 					try
@@ -648,7 +649,7 @@ namespace MeldaVan.ValneLio
                 if (_UpgradeRunning)
                 {
                     string strResponse = _Session.Query("*IDN?\n", 1000.0).Trim();
-                    if (strResponse.IndexOf("HI-1710A", 0, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (strResponse.IndexOf("1710A", 0, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         DeviceID = strResponse.Trim();
                         AppConfig.LogEntry("Upgrade Complete: " + DeviceID);

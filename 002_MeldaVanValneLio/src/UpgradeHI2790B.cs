@@ -39,6 +39,7 @@ namespace MeldaVan.ValneLio
             {
                 // Get flash file PCA
                 App.FlashFile.Load(App.CurrentFileName);
+                firmwarePCA = App.FlashFile.PCA;
 
                 GetDeviceFirmwareVersion(out dVersion);
                 App.FlashFile.DevInfo.PCA = devicePCA = GetDevicePCA();

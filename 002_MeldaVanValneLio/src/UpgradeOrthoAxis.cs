@@ -74,6 +74,7 @@ namespace MeldaVan.ValneLio
             {
                 // Get flash file PCA
                 App.FlashFile.Load(App.CurrentFileName);
+                firmwarePCA = App.FlashFile.PCA;
 
                 GetDeviceFirmwareVersion(out dVersion);
                 // The device PCA is written into the flash file's DevInfo, so the log and error

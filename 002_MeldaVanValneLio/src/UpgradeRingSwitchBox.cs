@@ -238,6 +238,7 @@ namespace MeldaVan.ValneLio
             catch (Exception e)
             {
                 MessageBox.Show(e.Message);
+                _DeviceUpgradeState(this, TaskState.Error, "Upgrade error", e.Message);
             }
         }
 
@@ -442,8 +443,10 @@ namespace MeldaVan.ValneLio
                 UpgradeNextSwitchBox(Ring, TaskState.Cancel);
                 AppConfig.LogEntry(e);
             }
-            // Cleared on every exit path, including after an abort is caught.
-            _UpgradeRunning = false;
+            // Cleared on every exit path, including after an abort is caught, unless the next
+            // box's thread has already been started and owns the flag.
+            if (_UpgradeThread == Thread.CurrentThread)
+                _UpgradeRunning = false;
         }
 
         public override string GetDeviceID()

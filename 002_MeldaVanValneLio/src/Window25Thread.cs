@@ -288,15 +288,14 @@ namespace MeldaVan.ValneLio
                         byteCount = 0;
 
                         // This waits up to about 6 s in 100 ms steps for the first reply byte. The
-                        // displayed figure is a fraction of 1 rather than a percent, so 3000 ms
-                        // shows as "(0.5%)".
+                        // displayed figure is the percent of that wait, so 3000 ms shows as "(50.0%)".
                         while (_Session.BytesAvailable() == 0)
                         {
                             Thread.Sleep(100);
 
                             byteCount += 100;
 
-                            _ShowProgress(this, (int)percent, status, string.Format("({0:F1}%)", byteCount / 6000.0));
+                            _ShowProgress(this, (int)percent, status, string.Format("({0:F1}%)", byteCount * 100.0 / 6000.0));
 
                             if (byteCount > 6000)
                             {

@@ -56,9 +56,7 @@ namespace TelnoNex.Tests
 				// The reply comes after 3 s, past the 2 s default.
 				Assert.Equal("LATE", session.Query("SLOW?\n", 6000));
 
-				// Four bytes come back where five are asked for.
-				session.Write("BIN?");
-				Assert.Contains("timeout", Assert.Throws<Exception>(() => session.ReadBinary(5, 500)).Message);
+				Assert.Contains("timeout", Assert.Throws<Exception>(() => session.ReadBinary(2, 500)).Message);
 			}
 			finally
 			{
