@@ -418,7 +418,6 @@ namespace MeldaVan.Eng.TelnoNex
                     timeElapsedMs = (DateTime.Now - timeStartTime).TotalMilliseconds;
                 }
                 while (timeElapsedMs < 250);
-                sock.Close();
             }
             catch (Exception ex)
             {
