@@ -11,7 +11,7 @@ namespace TelnoNex.Tests
 		[Fact]
 		public void CatalogueGivesAnImageForEveryDeviceType()
 		{
-			string images = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "002_MeldaVanValneLio", "src", "Images");
+			string images = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "MeldaVan.ValneLio", "Images");
 
 			PRIVALINDevice.Load();
 
