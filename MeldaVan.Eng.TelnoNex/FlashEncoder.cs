@@ -221,7 +221,7 @@ namespace MeldaVan.Eng.TelnoNex
 				}
 				this._FilePath = filePath;
 				_Version = DecodeReadInt( reader );
-				if ( _Version < 1 || _Version > FLASHFILEVERSION_LAST )
+				if ( _Version < FLASHFILEVERSION_1 || _Version > FLASHFILEVERSION_LAST )
 				{
 					throw new Exception( "Error:  Unsupported flash file version " + _Version.ToString() +
 						".\nPlease contact PRIVALIN-Garriza for a new version of the upgrade utility and/or upgrade file." );
@@ -263,9 +263,9 @@ namespace MeldaVan.Eng.TelnoNex
 					_Records.Add( rec );
 					_FileSize += (uint) ( 4 + rec.Data.Length );  // Size of data + 4-byte address.
 				}
-				_AddressRange = new FlashAddressRange( _Records[ 0 ].Address, (uint) _Records[ recCount - 1 ].Address + (uint) _Records[ recCount - 1 ].Data.Length );
+				_AddressRange = new FlashAddressRange( _Records[ 0 ].Address, _Records[ recCount - 1 ].Address + (uint) _Records[ recCount - 1 ].Data.Length );
 				_StartAddress = _Records[ 0 ].Address;
-				_EndAddress = (uint) _Records[ recCount - 1 ].Address + (uint) ( _Records[ recCount - 1 ].Data.Length );
+				_EndAddress = _Records[ recCount - 1 ].Address + (uint) ( _Records[ recCount - 1 ].Data.Length );
 
 				uint crc32 = reader.ReadUInt32();
 				if ( crc32 != _ReadCRC )
@@ -414,9 +414,9 @@ namespace MeldaVan.Eng.TelnoNex
 					fe._FirmwareVersionString = fe._FirmwareVersionString.Remove( k );
 				}
 
-				double dvsn = 0.0;
-				fe.ParseVersionString( fe._FirmwareVersionString, out dvsn );
-				fe.FirmwareVersion = dvsn;
+				double firmwareVersion = 0.0;
+				fe.ParseVersionString( fe._FirmwareVersionString, out firmwareVersion );
+				fe.FirmwareVersion = firmwareVersion;
 
 				fe.Comments = fe.DecodeReadString( fe._Reader );
 				fe.RevisionHistory = fe.DecodeReadString( fe._Reader );
@@ -462,20 +462,19 @@ namespace MeldaVan.Eng.TelnoNex
 		/// <returns>System.UInt32.</returns>
 		protected uint Calc_CRC32( uint value, uint crc )
 		{
-			byte[] b = BitConverter.GetBytes( value );
-			return ( Calc_CRC32( b, crc ) );
+			return ( Calc_CRC32( BitConverter.GetBytes( value ), crc ) );
 		}
 		/// <summary>
 		/// Calcs the CR c32.
 		/// </summary>
-		/// <param name="ptr">The PTR.</param>
+		/// <param name="buffer">The buffer.</param>
 		/// <param name="crc">The CRC.</param>
 		/// <returns>System.UInt32.</returns>
-		protected uint Calc_CRC32( byte[] ptr, uint crc )
+		protected uint Calc_CRC32( byte[] buffer, uint crc )
 		{
-			for ( int i = 0; i < ptr.Length; i++ )
+			for ( int i = 0; i < buffer.Length; i++ )
 			{
-				Calc_CRC32Byte( ptr[ i ], ref crc );
+				Calc_CRC32Byte( buffer[ i ], ref crc );
 			}
 			return crc;
 		}
@@ -497,9 +496,9 @@ namespace MeldaVan.Eng.TelnoNex
 		/// <param name="crc">The CRC.</param>
 		static public void Calc_CRC32Byte( byte ch, ref uint crc )
 		{
-			byte[] _crc = BitConverter.GetBytes( (int) crc );
-			_crc[ 3 ] ^= ch;
-			crc = (uint) BitConverter.ToInt32( _crc, 0 );
+			byte[] crcBytes = BitConverter.GetBytes( (int) crc );
+			crcBytes[ 3 ] ^= ch;
+			crc = (uint) BitConverter.ToInt32( crcBytes, 0 );
 
 			for ( int count = 0; count < 8; ++count )
 			{
@@ -548,14 +547,14 @@ namespace MeldaVan.Eng.TelnoNex
 		{
 			int bit, b;
 			// Note that this list is reversed from ths one in DecodeByte 
-			int[] x = new int[] { 7, 2, 5, 1, 6, 0, 3, 4 };
+			int[] bitPositions = new int[] { 7, 2, 5, 1, 6, 0, 3, 4 };
 
 			int retVal = 0;
-			for ( int i = 0; i < x.Length; i++ )
+			for ( int i = 0; i < bitPositions.Length; i++ )
 			{
 				b = s;
 				bit = ( b >> i ) & 1;
-				bit <<= x[ i ];
+				bit <<= bitPositions[ i ];
 				retVal = retVal | bit;
 			}
 			return ( (byte) retVal );
@@ -569,14 +568,14 @@ namespace MeldaVan.Eng.TelnoNex
 		{
 			int bit, b;
 			// Note that this list is reversed from ths one in Encode
-			int[] x = new int[] { 5, 3, 1, 6, 7, 2, 4, 0 };
+			int[] bitPositions = new int[] { 5, 3, 1, 6, 7, 2, 4, 0 };
 
 			int retVal = 0;
-			for ( int i = 0; i < x.Length; i++ )
+			for ( int i = 0; i < bitPositions.Length; i++ )
 			{
 				b = s;
 				bit = ( b >> i ) & 1;
-				bit <<= x[ i ];
+				bit <<= bitPositions[ i ];
 				retVal = retVal | bit;
 			}
 			return ( (byte) retVal );
@@ -613,20 +612,20 @@ namespace MeldaVan.Eng.TelnoNex
 		/// <returns>MeldaVan.Eng.TelnoNex.PRIVALINDeviceType.</returns>
 		public static PRIVALINDeviceType GetFlashFileDeviceType( string fileName )
 		{
-			PRIVALINDeviceType dt = PRIVALINDeviceType.FFT_Unknown;
+			PRIVALINDeviceType deviceType = PRIVALINDeviceType.FFT_Unknown;
 			try
 			{
 				FlashEncoder fe = FlashEncoder.LoadFlashFileHeader( fileName );
 				if ( fe != null )
 				{
-					dt = fe._DeviceType;
+					deviceType = fe._DeviceType;
 				}
 			}
 			catch ( Exception )
 			{
 				throw;
 			}
-			return ( dt );
+			return ( deviceType );
 		}
 
 		/// <summary>
@@ -655,16 +654,16 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 
 				uint retVal = 0;
-				char[] H = new char[]
+				char[] hexDigits = new char[]
 				{
 					'0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'A', 'B', 'C', 'D', 'E', 'F'
 				};
 
 				for ( int j = 0; j < bytes; j++ )
 				{
-					for ( byte i = 0; i < H.Length; i++ )
+					for ( byte i = 0; i < hexDigits.Length; i++ )
 					{
-						if ( buffer[ index + j ] == H[ i ] )
+						if ( buffer[ index + j ] == hexDigits[ i ] )
 						{
 							retVal += (uint) ( i * Math.Pow( 16.0, ( bytes - j - 1 ) ) );
 							break;
@@ -702,8 +701,7 @@ namespace MeldaVan.Eng.TelnoNex
 				record.Data = new byte[ dataLength ];
 				for ( uint i = 0; i < dataLength; i++ )
 				{
-					byte num2 = (byte) AsciiHexToInteger( line, dataIndex + ( 2 * i ), 2 );
-					record.Data[ (int) i ] = num2;
+					record.Data[ (int) i ] = (byte) AsciiHexToInteger( line, dataIndex + ( 2 * i ), 2 );
 				}
 				return ( record );
 			}
@@ -723,16 +721,16 @@ namespace MeldaVan.Eng.TelnoNex
 		/// <param name="filename">The filename.</param>
 		public void LoadSRecords( string filename )
 		{
-			StreamReader fieStreamReader = null;
+			StreamReader fileStreamReader = null;
 			try
 			{
-				fieStreamReader = new StreamReader( filename );
+				fileStreamReader = new StreamReader( filename );
 				UTF8Encoding encoder = new UTF8Encoding();
 				_Records = new List<SRecord>();
 
-				while ( !fieStreamReader.EndOfStream )
+				while ( !fileStreamReader.EndOfStream )
 				{
-					string strLine = fieStreamReader.ReadLine();
+					string strLine = fileStreamReader.ReadLine();
 					byte[] line = encoder.GetBytes( strLine );
 					if ( line[ 0 ] != 'S' )
 					{
@@ -775,9 +773,9 @@ namespace MeldaVan.Eng.TelnoNex
 			}
 			finally
 			{
-				if ( fieStreamReader != null )
+				if ( fileStreamReader != null )
 				{
-					fieStreamReader.Close();
+					fileStreamReader.Close();
 				}
 			}
 		}
@@ -1046,8 +1044,7 @@ namespace MeldaVan.Eng.TelnoNex
 			try
 			{
 				UTF8Encoding encoder = new UTF8Encoding();
-				byte[] x = encoder.GetBytes( str );
-				EncodeWriteBuffer( x, stream );
+				EncodeWriteBuffer( encoder.GetBytes( str ), stream );
 			}
 			catch ( ThreadAbortException )
 			{
@@ -1067,8 +1064,7 @@ namespace MeldaVan.Eng.TelnoNex
 		{
 			try
 			{
-				byte[] barray = BitConverter.GetBytes( n );
-				EncodeWriteBuffer( barray, stream );
+				EncodeWriteBuffer( BitConverter.GetBytes( n ), stream );
 			}
 			catch ( ThreadAbortException )
 			{
@@ -1106,8 +1102,7 @@ namespace MeldaVan.Eng.TelnoNex
 				LoadSRecords( filePath );
 				stream = new BinaryWriter( File.Open( outFile, FileMode.Create ) );
 				EncodeWriteBuffer( FLASH_HEADER, stream );
-				uint n = FLASHFILEVERSION_LAST;
-				EncodeWriteBuffer( n, stream );
+				EncodeWriteBuffer( FLASHFILEVERSION_LAST, stream );
 				EncodeWriteBuffer( (uint) deviceClass, stream );
 				EncodeWriteBuffer( pca, stream );
 				EncodeWriteBuffer( motherboard, stream );
@@ -1153,7 +1148,7 @@ namespace MeldaVan.Eng.TelnoNex
 			uint addr = 0;
 			uint fileStart = uint.MaxValue;
 			uint fileEnd = 0;
-			ushort s_recCount = 0;
+			ushort pageCount = 0;
 			try
 			{
 				for ( int i = 0; i < RecordCount; i++ )
@@ -1177,16 +1172,16 @@ namespace MeldaVan.Eng.TelnoNex
 				fileStart = fileStart - ( fileStart % pageSize );
 				// Build a new list that will contain one record for each page.
 				List<SRecord> sortedList = new List<SRecord>();
-				s_recCount = (ushort) ( 1 + ( fileEnd - fileStart ) / pageSize );
-				sortedList.Capacity = s_recCount;
-				for ( int i = 0; i < s_recCount; i++ )
+				pageCount = (ushort) ( 1 + ( fileEnd - fileStart ) / pageSize );
+				sortedList.Capacity = pageCount;
+				for ( int i = 0; i < pageCount; i++ )
 				{
 					SRecord rec = new SRecord();
 					rec.Data = null;
 					rec.Address = fileStart + (uint) ( i * pageSize );
 					sortedList.Add( rec );
 				}
-				SRecord srec = null;
+				SRecord page = null;
 				_FileSize = 0;
 				// Move all data packets into their proper "page packet" by copying the 
 				// packets that are equal to one packet or more into one or more pages.
@@ -1195,19 +1190,19 @@ namespace MeldaVan.Eng.TelnoNex
 					SRecord rec = _Records[ i ];
 					for ( int k = 0; k < rec.Data.Length; k++ )
 					{
-						uint tempValue = (uint) rec.Address + (uint) k - fileStart;
-						uint n = (uint) ( tempValue / pageSize );
-						uint recOffset = (uint) ( tempValue % pageSize );
-						srec = sortedList[ (int) n ];
-						if ( srec.Data == null )
+						uint offset = rec.Address + (uint) k - fileStart;
+						uint pageIndex = offset / pageSize;
+						uint pageOffset = offset % pageSize;
+						page = sortedList[ (int) pageIndex ];
+						if ( page.Data == null )
 						{
-							srec.Data = new byte[ pageSize ];
+							page.Data = new byte[ pageSize ];
 							for ( int j = 0; j < pageSize; j++ )
 							{
-								srec.Data[ j ] = 0xFF;
+								page.Data[ j ] = 0xFF;
 							}
 						}
-						srec.Data[ recOffset ] = rec.Data[ k ];
+						page.Data[ pageOffset ] = rec.Data[ k ];
 					}
 				}
 				// Build the final list but don't include any blank packets/pages.
@@ -1233,7 +1228,7 @@ namespace MeldaVan.Eng.TelnoNex
 					}
 				}
 				_Records = finalList;
-				_AddressRange = new FlashAddressRange( _Records[ 0 ].Address, (uint) _Records[ (int) RecordCount - 1 ].Address + (uint) _Records[ (int) RecordCount - 1 ].Data.Length );
+				_AddressRange = new FlashAddressRange( _Records[ 0 ].Address, _Records[ (int) RecordCount - 1 ].Address + (uint) _Records[ (int) RecordCount - 1 ].Data.Length );
 			}
 			catch ( ThreadAbortException )
 			{
@@ -1313,7 +1308,7 @@ namespace MeldaVan.Eng.TelnoNex
 				startAddr, fileLen );
 			S_lines.Add( sBlockLen );// Starting header
 			byte[] writeBuf = new byte[ n_writeLen + 1 ];
-			string Buf3List = null;
+			string recordLine = null;
 			for ( uint addr = 0; addr < fileLen; addr += pagesize )
 			{
 				chksum = 0;
@@ -1328,20 +1323,20 @@ namespace MeldaVan.Eng.TelnoNex
 				{
 					writeBuf[ 5 + i ] = buffer[ addr + i ];
 				}
-				Buf3List = "S3";
+				recordLine = "S3";
 				for ( int i = 0; i < n_writeLen; i++ )
 				{
 					chksum += writeBuf[ i ];
-					Buf3List += String.Format( "{0:X2}", writeBuf[ i ] );
+					recordLine += String.Format( "{0:X2}", writeBuf[ i ] );
 				}
-				uint check = VerifySRecCheckSum( Buf3List );
+				uint check = VerifySRecCheckSum( recordLine );
 				chksum = (byte) ( ~chksum );
-				Buf3List += String.Format( "{0:X2}", check );
-				S_lines.Add( Buf3List );
+				recordLine += String.Format( "{0:X2}", check );
+				S_lines.Add( recordLine );
 				startAddr += pagesize;
 			}
 
-			S_lines.Add( Buf3List ); // Dummy last line since the bootloader ignores it.
+			S_lines.Add( recordLine ); // Dummy last line since the bootloader ignores it.
 			return ( S_lines );
 		}
 
@@ -1404,7 +1399,7 @@ namespace MeldaVan.Eng.TelnoNex
 				string sBlockLen = String.Format( "S009{0,8:X8}{1,8:X8}00", startAddr, fileLen );
 				S_lines.Add( sBlockLen );
 				byte[] writeBuf = new byte[ n_writeLen + 1 ];
-				string Buf3List = null;
+				string recordLine = null;
 				for ( uint addr = 0; addr < fileLen; addr += pageSize )
 				{
 					byte[] addrArr = BitConverter.GetBytes( startAddr );
@@ -1418,22 +1413,22 @@ namespace MeldaVan.Eng.TelnoNex
 					{
 						writeBuf[ 5 + i ] = S_Table[ buffer[ addr + i ] ];
 					}
-					Buf3List = "E3";
+					recordLine = "E3";
 					chksum = 0;
 					for ( int i = 0; i < n_writeLen; i++ )
 					{
 						byte temp = writeBuf[ i ];
 						chksum += temp;
-						Buf3List += String.Format( "{0:X2}", temp );
+						recordLine += String.Format( "{0:X2}", temp );
 					}
-					uint check = VerifySRecCheckSum( Buf3List );
+					uint check = VerifySRecCheckSum( recordLine );
 					chksum = (byte) ( ~chksum );
 					if ( chksum != check )
 					{
 						Console.WriteLine( "CHECKSUM ERROR ADDR {2} {0:X2}/{1:X2}", check, chksum, addr );
 					}
-					Buf3List += String.Format( "{0:X2}", S_Table[ check ] );
-					S_lines.Add( Buf3List );
+					recordLine += String.Format( "{0:X2}", S_Table[ check ] );
+					S_lines.Add( recordLine );
 					startAddr += pageSize;
 				}
 			}

@@ -80,8 +80,8 @@ namespace MeldaVan.Eng.TelnoNex
 						sw = File.AppendText(LogFileName);
 					try
 					{
-						string dt = DateTime.Now.ToString("yyyy/MM/dd, HH:mm:ss, ", CultureInfo.InvariantCulture);
-						sw.WriteLine(dt + msg);
+						string timestamp = DateTime.Now.ToString("yyyy/MM/dd, HH:mm:ss, ", CultureInfo.InvariantCulture);
+						sw.WriteLine(timestamp + msg);
 						sw.Flush();
 					}
 					finally

@@ -31,7 +31,7 @@ namespace MeldaVan.Eng.TelnoNex
             try
             {
                 // ******************************************************************
-                _TCPClient = new TcpClient((string)Port.Name, (int)Port.Address)
+                _TCPClient = new TcpClient(Port.Name, Port.Address)
                 {
                     SendBufferSize = BUFFERSIZE,
                     NoDelay = true
@@ -73,7 +73,7 @@ namespace MeldaVan.Eng.TelnoNex
         public override void Flush()
         {
             string buffer = string.Empty;
-            int i = 0;
+            int available = 0;
 
             double timeoutMS = 15;
             double timeElapsedMS = 0;
@@ -82,14 +82,14 @@ namespace MeldaVan.Eng.TelnoNex
             {
                 do
                 {
-                    i = _TCPClient.Available;
-                    if (i > 0)
+                    available = _TCPClient.Available;
+                    if (available > 0)
                     {
-                        while (i > 0)
+                        while (available > 0)
                         {
                             int c = _NetStream.ReadByte();
                             buffer += ((char)c).ToString();
-                            i--;
+                            available--;
                         }
                         timeStartTime = DateTime.Now;
                     }
@@ -207,24 +207,24 @@ namespace MeldaVan.Eng.TelnoNex
             try
             {
                 int retries = 3;
-                byte[] http = Encoding.UTF8.GetBytes(Port.Prefix);
+                byte[] packet = Encoding.UTF8.GetBytes(Port.Prefix);
                 if (Port.Type == CommPort.PortType.EMCENTERether)
                 {
-                    Array.Resize(ref http, Port.Prefix.Length + buff.Length + 1);
-                    buff.CopyTo(http, Port.Prefix.Length);
-                    http[Port.Prefix.Length + buff.Length] = 10;
+                    Array.Resize(ref packet, Port.Prefix.Length + buff.Length + 1);
+                    buff.CopyTo(packet, Port.Prefix.Length);
+                    packet[Port.Prefix.Length + buff.Length] = 10;
                 }
                 else
                 {
-                    Array.Resize(ref http, buff.Length);
-                    buff.CopyTo(http, 0);
+                    Array.Resize(ref packet, buff.Length);
+                    buff.CopyTo(packet, 0);
                 }
                 do
                 {
                     try
                     {
-                        _NetStream.Write(http, 0, http.Length);
-                        return http.Length;
+                        _NetStream.Write(packet, 0, packet.Length);
+                        return packet.Length;
                     }
                     catch
                     {
@@ -353,8 +353,8 @@ namespace MeldaVan.Eng.TelnoNex
             try
             {
                 // ******************************************************************
-                byte[] cc = { TAG_CMD, 4, CMD_DISCOVER_TARGET, 0 };
-                cc[3] = TAG_CMD - 4;
+                byte[] request = { TAG_CMD, 4, CMD_DISCOVER_TARGET, 0 };
+                request[3] = TAG_CMD - 4;
 
                 // ******************************************************************
                 byte[] buff = new byte[256];
@@ -372,16 +372,16 @@ namespace MeldaVan.Eng.TelnoNex
                 sock.Bind(ep);
 
                 // ******************************************************************
-                byte[] ip4 = new byte[] { locator._IP4Address[0],
+                byte[] broadcastAddress = new byte[] { locator._IP4Address[0],
                                          locator._IP4Address[1],
                                          locator._IP4Address[2],
                                          locator._IP4Address[3] };  //send to yourself too...
-                if (locator._IP4Mask[2] == 0) ip4[2] = 0xFF;
-                if (locator._IP4Mask[3] == 0) ip4[3] = 0xFF;
+                if (locator._IP4Mask[2] == 0) broadcastAddress[2] = 0xFF;
+                if (locator._IP4Mask[3] == 0) broadcastAddress[3] = 0xFF;
 
                 // ******************************************************************
-                IPEndPoint sockendpt = new IPEndPoint(new IPAddress(ip4), EtherBoard.PORT);
-                sock.SendTo(cc, sockendpt);
+                IPEndPoint broadcastEndPoint = new IPEndPoint(new IPAddress(broadcastAddress), EtherBoard.PORT);
+                sock.SendTo(request, broadcastEndPoint);
 
                 // ******************************************************************
                 bool bound = sock.IsBound;
@@ -512,20 +512,20 @@ namespace MeldaVan.Eng.TelnoNex
                         {
                             if (iface.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
                             {
-                                IPInterfaceProperties properites = iface.GetIPProperties();
-                                UnicastIPAddressInformationCollection uaic = properites.UnicastAddresses;
-                                if (uaic != null)
+                                IPInterfaceProperties properties = iface.GetIPProperties();
+                                UnicastIPAddressInformationCollection unicastAddresses = properties.UnicastAddresses;
+                                if (unicastAddresses != null)
                                 {
-                                    foreach (UnicastIPAddressInformation uaiaddr in uaic)
+                                    foreach (UnicastIPAddressInformation unicastAddress in unicastAddresses)
                                     {
-                                        if (uaiaddr.Address.AddressFamily == AddressFamily.InterNetwork)
+                                        if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
                                         {
                                             EtherBoard locator = new EtherBoard
                                             {
                                                 _Description = string.Format("{0} - {1} {2}", iface.Name, iface.Description, iface.Id),
-                                                _IP4Address = uaiaddr.Address.GetAddressBytes(),
-                                                _IP4Mask = uaiaddr.IPv4Mask.GetAddressBytes(),
-                                                _NICAddr = uaiaddr.Address.GetAddressBytes()
+                                                _IP4Address = unicastAddress.Address.GetAddressBytes(),
+                                                _IP4Mask = unicastAddress.IPv4Mask.GetAddressBytes(),
+                                                _NICAddr = unicastAddress.Address.GetAddressBytes()
                                             };
                                             _LocatorList.Add(locator);
                                             AppConfig.LogEntry("Found NIC: " + locator);

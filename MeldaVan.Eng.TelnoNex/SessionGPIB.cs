@@ -24,8 +24,8 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				// The address is cast to a byte first; board 0 with address 5 gives
 				// "GPIB0::5::INSTR".
-				string str = string.Format("GPIB{0}::{1}::INSTR", port.Board, (byte)port.Address);
-				_Device = new GpibSession(str);
+				string resourceName = string.Format("GPIB{0}::{1}::INSTR", port.Board, (byte)port.Address);
+				_Device = new GpibSession(resourceName);
 
 				lock (_Device)
 				{
@@ -92,13 +92,13 @@ namespace MeldaVan.Eng.TelnoNex
 
 		public override byte[] ReadBinary(int count, double timeout = 2000)
 		{
-			byte[] b = null;
+			byte[] data = null;
 			try
 			{
 				lock (_Device)
 				{
 					// A message that BytesAvailable read ahead is returned first.
-					b = _GPIBBuffer ?? _Device.RawIO.Read(count);
+					data = _GPIBBuffer ?? _Device.RawIO.Read(count);
 					_GPIBBuffer = null;
 				}
 			}
@@ -111,7 +111,7 @@ namespace MeldaVan.Eng.TelnoNex
 				throw;
 			}
 
-			return b;
+			return data;
 		}
 
 		public override int Write(byte ch)
@@ -126,24 +126,24 @@ namespace MeldaVan.Eng.TelnoNex
 			{
 				// The prefix is sent only to EMCENTERgpib ports. For example, a 2-character prefix
 				// and a 3-byte buffer give 5 bytes, with the buffer starting at offset 2.
-				byte[] array = System.Text.Encoding.UTF8.GetBytes(this.Port.Prefix);
+				byte[] packet = System.Text.Encoding.UTF8.GetBytes(this.Port.Prefix);
 
 				// Only add the request prefix if working with an EMCenter
 				if (this.Port.Type == CommPort.PortType.EMCENTERgpib)
 				{
 					// Expand the prefix array by the required buffer size to append it correctly
-					Array.Resize(ref array, Port.Prefix.Length + buff.Length);
-					buff.CopyTo(array, Port.Prefix.Length);
+					Array.Resize(ref packet, Port.Prefix.Length + buff.Length);
+					buff.CopyTo(packet, Port.Prefix.Length);
 				}
 				else
 				{
-					Array.Resize(ref array, buff.Length);
-					buff.CopyTo(array, 0);
+					Array.Resize(ref packet, buff.Length);
+					buff.CopyTo(packet, 0);
 				}
 
 				lock (_Device)
 				{
-					_Device.RawIO.Write(array);
+					_Device.RawIO.Write(packet);
 				}
 			}
 			catch
