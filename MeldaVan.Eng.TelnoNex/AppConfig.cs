@@ -127,7 +127,7 @@ namespace MeldaVan.Eng.TelnoNex
 		/// <summary>
 		/// Writes the loaded assemblies, with their versions and paths, to the dependencies file.
 		/// </summary>
-		public static void CreateDepenciesFile()
+		public static void CreateDependenciesFile()
 		{
 			using (StreamWriter writer = File.CreateText(DataPath + DEPENDENCIES_NAME))
 			{
@@ -139,7 +139,7 @@ namespace MeldaVan.Eng.TelnoNex
 			}
 		}
 
-		public static void LoadDepencies(TextBox textBox)
+		public static void LoadDependencies(TextBox textBox)
 		{
 			textBox.Text = File.ReadAllText(DataPath + DEPENDENCIES_NAME);
 		}

@@ -15,9 +15,9 @@ namespace MeldaVan.ValneLio
         {
             InitializeComponent();
             this.Title = string.Format("{0} - Library dependencies", App.Name);
-            // The dependencies file is written first so that LoadDepencies can show it in tbText.
-            AppConfig.CreateDepenciesFile();
-            AppConfig.LoadDepencies(this.tbText);
+            // The dependencies file is written first so that LoadDependencies can show it in tbText.
+            AppConfig.CreateDependenciesFile();
+            AppConfig.LoadDependencies(this.tbText);
         }
 
         /// <summary>
