@@ -593,8 +593,8 @@ namespace MeldaVan.ValneLio
                 _ShowProgress(this, progress = 80, progressMsg, string.Empty);
                 // The key is little-endian. It is encoded and written back into the same 6-byte
                 // frame, so the header and length stay the same.
-                ushort iKey = (ushort)(((readValues[5] << 8) & 0xFF00) + (readValues[4] & 0xFF));
-                ushort encodedKey = this.EncodeFlashKey(iKey);
+                ushort key = (ushort)(((readValues[5] << 8) & 0xFF00) + (readValues[4] & 0xFF));
+                ushort encodedKey = this.EncodeFlashKey(key);
 
                 readValues[5] = (byte)((encodedKey >> 8) & 0xFF);
                 readValues[4] = (byte)((encodedKey) & 0xFF);

@@ -152,16 +152,16 @@ namespace MeldaVan.ValneLio
 		/// Sends DLE then the command byte and checks byte [8] of the reply for ACK. Returns 1 on
 		/// ACK and 0 on NAK, timeout (four 500 ms polls) or error.
 		/// </summary>
-		protected int SendCommand(HI2200Command pucCommand)
+		protected int SendCommand(HI2200Command command)
 		{
-			short retry = 4;
+			short retry = MAX_RETRIES;
 
 			try
 			{
 				_Session.Flush();
 
 				_Session.Write((byte)HI2200Command.DLE);
-				_Session.Write((byte)pucCommand);
+				_Session.Write((byte)command);
 
 				while (retry-- > 0)
 				{
@@ -177,7 +177,7 @@ namespace MeldaVan.ValneLio
 
 					for (int indx = 0; indx < bytesInBuffer; indx++)
 					{
-						rawData[indx] = (byte)_Session.ReadByte();
+						rawData[indx] = _Session.ReadByte();
 					}
 
 					// Check the bytes coming back
@@ -321,8 +321,8 @@ namespace MeldaVan.ValneLio
 
 				strLabel = "Negotiating with device.";
 
-				short _retry = 4;
-				while (_retry-- > 0 )
+				short triesLeft = MAX_RETRIES;
+				while (triesLeft-- > 0 )
 				{
 					if (!_UpgradeRunning)
 					{
@@ -387,13 +387,13 @@ namespace MeldaVan.ValneLio
 						byte data = sRcd.Data[j];
 
 						// Computed for each page but not sent.
-						cksm = (cksm + (uint)data) & 0xff;
+						cksm = (cksm + data) & 0xff;
 
 						// A data byte equal to DLE (0x10) is doubled so that the device does not
 						// read it as a command prefix.
-						if (data == 0x10)
+						if (data == (byte)HI2200Command.DLE)
 						{
-                            _Session.Write((byte)0x10);
+                            _Session.Write((byte)HI2200Command.DLE);
 						}
 
 						_Session.Write(data);
@@ -429,8 +429,8 @@ namespace MeldaVan.ValneLio
 				_Session.Parity = Parity.Odd;
 
 				// Ask for identification:
-				_retry = 4;
-				while (_UpgradeRunning && _retry-- > 0)
+				triesLeft = MAX_RETRIES;
+				while (_UpgradeRunning && triesLeft-- > 0)
 				{
 					retry = true;
 					if (_UpgradeRunning)

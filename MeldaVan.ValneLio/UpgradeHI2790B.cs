@@ -185,7 +185,7 @@ namespace MeldaVan.ValneLio
                 if (_UpgradeRunning)
                 {
                     // Send end code: &S9<two-space byte value><ending address><checksum>
-                    code = string.Format("&S9{0:X2}{1:X8}{2:X8}12\n", 9, (UInt32)(App.FlashFile.RecordCount * RECORD_SZ), ~checkSum);
+                    code = string.Format("&S9{0:X2}{1:X8}{2:X8}12\n", 9, App.FlashFile.RecordCount * RECORD_SZ, ~checkSum);
                     String response = string.Empty;
                     // A timeout on the end record is logged and treated as no error; only a reply
                     // containing "ERROR" stops the upgrade.
