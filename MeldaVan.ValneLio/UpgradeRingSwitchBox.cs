@@ -9,8 +9,8 @@ using MeldaVan.Eng.TelnoNex;
 namespace MeldaVan.ValneLio
 {
     /// <summary>
-    /// One entry per switch box, filled in by the CylaVan dialog; Upgrade marks a box selected for
-    /// flashing and StarIDN is the identity text shown in the summary.
+    /// One entry per switch box, filled in by the SwitchBoxSelectionWindow dialog; Upgrade marks a
+    /// box selected for flashing and StarIDN is the identity text shown in the summary.
     /// </summary>
     public class RingSwitchBox
     {
@@ -55,7 +55,7 @@ namespace MeldaVan.ValneLio
                     RingSwitchBoxes[ringNo] = new RingSwitchBox();
                 }
 
-                CylaVan dlg = new CylaVan(_Session, ref RingSwitchBoxes, SWBOX_COUNT);
+                SwitchBoxSelectionWindow dlg = new SwitchBoxSelectionWindow(_Session, ref RingSwitchBoxes, SWBOX_COUNT);
                 dlg.Title = DeviceName;
                 dlg.ShowDialog();
                 // This call comes after ShowDialog returns, so it runs only once the modal dialog
@@ -122,7 +122,7 @@ namespace MeldaVan.ValneLio
 
                 // The dialog fills RingSwitchBoxes in place; the loop that follows reads every
                 // slot, so the dialog must leave all SWBOX_COUNT entries non-null.
-                CylaVan dlg = new CylaVan(_Session, ref RingSwitchBoxes, SWBOX_COUNT);
+                SwitchBoxSelectionWindow dlg = new SwitchBoxSelectionWindow(_Session, ref RingSwitchBoxes, SWBOX_COUNT);
                 dlg.Title = DeviceName;
                 dlg.ShowDialog();
 
@@ -291,7 +291,7 @@ namespace MeldaVan.ValneLio
             try
             {
                 AppConfig.LogEntry("UpgradeRingSwitchBox::UpgradeDeviceThread()");
-                int checkSumLocation = 0;
+                int recordNumber = 0;
                 _UpgradeRunning = true;
                 // Records are re-paged to 64 data bytes each, which is why the image length is
                 // sent as RecordCount*64; for example 100 records give 0x00001900.
@@ -326,7 +326,7 @@ namespace MeldaVan.ValneLio
                     if (!_UpgradeRunning)
                         break;
 
-                    checkSumLocation++;
+                    recordNumber++;
                     cmd = string.Format("{0:X2}{1:X8}", 69, rec.Address);
                     for (int i = 0; i < rec.Data.Length; i++)
                     {
@@ -343,7 +343,7 @@ namespace MeldaVan.ValneLio
                     int retryCount = 0;
                     // Each record is sent at most three times; a third "ERROR" reply ends the
                     // transfer through the general catch.
-                    while (retryCount++ < 3)
+                    while (retryCount++ < UPGRADE_MAX_RETRIES)
                     {
                         response = _Session.Query(cmd, 2000);
                         if (!response.Contains("ERROR"))
@@ -353,12 +353,12 @@ namespace MeldaVan.ValneLio
                         System.Console.Beep();
 
                         // Throw new exception if we can't send this record
-                        if (retryCount == 3)
+                        if (retryCount == UPGRADE_MAX_RETRIES)
                             throw new Exception(response);
                     }
 
                     // Percent of records sent, for example record 50 of 200 gives 25.0.
-                    float pct = (float)checkSumLocation / (float)slist.Count * 100.0f;
+                    float pct = (float)recordNumber / (float)slist.Count * 100.0f;
                     string statmsg = string.Empty;
                     if (retransmissionCount > 0)
                     {
@@ -369,7 +369,7 @@ namespace MeldaVan.ValneLio
                         statmsg = string.Format("({0:F1}%)", pct);
                     }
 
-                    _ShowProgress(this, (int)pct, string.Format("Switch Box {0} - Transferring record {1:d4} of {2:d4}", Ring, checkSumLocation, slist.Count), statmsg);
+                    _ShowProgress(this, (int)pct, string.Format("Switch Box {0} - Transferring record {1:d4} of {2:d4}", Ring, recordNumber, slist.Count), statmsg);
                 }
 
                 if (_UpgradeRunning)
@@ -451,18 +451,18 @@ namespace MeldaVan.ValneLio
 
         public override string GetDeviceID()
         {
-            string c = null;
+            string idn = null;
 
             try
             {
                 _DeviceIDString = string.Format("RING{0}:*IDN?\n", Ring);
                 AppConfig.LogEntry("UpgradeRingSwitchBox::GetDeviceID()");
-                c = _Session.Query(_DeviceIDString, 2000).Trim();
+                idn = _Session.Query(_DeviceIDString, 2000).Trim();
                 // The null check follows Trim, so a null reply throws from Trim and reaches the
                 // catch; it does not reach the else branch.
-                if (c != null)
+                if (idn != null)
                 {
-                    return c;
+                    return idn;
                 }
                 else
                 {

@@ -11,9 +11,9 @@ namespace MeldaVan.ValneLio
     using MeldaVan.Eng.TelnoNex;
 
 	/// <summary>
-	/// Interaction logic for CylaVan.xaml
+	/// Interaction logic for SwitchBoxSelectionWindow.xaml
 	/// </summary>
-	public partial class CylaVan : Window
+	public partial class SwitchBoxSelectionWindow : Window
 	{
 		/// <summary>
 		/// These are the caller's array, passed by ref. The constructor overwrites its first
@@ -28,12 +28,12 @@ namespace MeldaVan.ValneLio
 		private Thread RingThread;
 
 		/// <summary>
-		/// Initializes a new instance of the CylaVan class.
+		/// Initializes a new instance of the SwitchBoxSelectionWindow class.
 		/// </summary>
 		/// <param name="devSession"></param>
 		/// <param name="switchBoxes"></param>
 		/// <param name="ringCount"></param>
-		public CylaVan(Session devSession, ref RingSwitchBox[] switchBoxes, int ringCount)
+		public SwitchBoxSelectionWindow(Session devSession, ref RingSwitchBox[] switchBoxes, int ringCount)
 		{
 			try
 			{
