@@ -73,9 +73,9 @@ namespace MeldaVan.ValneLio
                     // Only the text after the first comma is shown. IndexOf returns -1 when there
                     // is no comma, so +1 gives 0 and the whole string is shown. For example, Index
                     // 3 with "X,MOD,12" is shown as "3: MOD,12".
-                    int semiColonIndex = info.Identification.IndexOf(',') + 1;
+                    int textStart = info.Identification.IndexOf(',') + 1;
                     int endIndex = info.Identification.Length;
-                    cb.Content = string.Format("{0}: {1}", info.Index, info.Identification.Substring(semiColonIndex, endIndex - semiColonIndex));
+                    cb.Content = string.Format("{0}: {1}", info.Index, info.Identification.Substring(textStart, endIndex - textStart));
                     this.MainPanel.Children.Add(cb);
                 }
             }

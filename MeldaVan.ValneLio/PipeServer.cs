@@ -76,7 +76,7 @@ namespace MeldaVan.ValneLio
             Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
             Byte[] buffer = new Byte[BufferSize];
             Char[] decodedChar = new Char[BufferSize];
-            Int32 bytesSent = 0;
+            Int32 bytesRead = 0;
             StringBuilder sb = new StringBuilder();
 
             try
@@ -105,23 +105,23 @@ namespace MeldaVan.ValneLio
                     {
                         // A read of 0 bytes means the client closed the pipe before sending
                         // anything.
-                        bytesSent = PipeStream.Read(buffer, 0, BufferSize);
-                        if (bytesSent > 0)
+                        bytesRead = PipeStream.Read(buffer, 0, BufferSize);
+                        if (bytesRead > 0)
                         {
-                            Int32 n = decoder.GetCharCount(buffer, 0, bytesSent);
+                            Int32 n = decoder.GetCharCount(buffer, 0, bytesRead);
                             // flush is false so a multi-byte character split across reads is held
                             // for the next chunk.
-                            decoder.GetChars(buffer, 0, bytesSent, decodedChar, 0, false);
+                            decoder.GetChars(buffer, 0, bytesRead, decodedChar, 0, false);
                             sb.Append(decodedChar, 0, n);
                         }
-                    } while (bytesSent > 0 && !PipeStream.IsMessageComplete);
+                    } while (bytesRead > 0 && !PipeStream.IsMessageComplete);
 
                     // Reset discards any partial character left over, so one message cannot leak
                     // into the next.
                     decoder.Reset();    // Reset the Decoder; ready to decode more data
 
                     // If we have some data then show it
-                    if (bytesSent > 0)
+                    if (bytesRead > 0)
                     {
                         // The client writes each argument on its own line.
                         String[] paths = sb.ToString().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
