@@ -163,7 +163,7 @@ namespace MeldaVan.ValneLio
 			byte[] pucReply = new byte[1];
 			short ucReplySize;
 
-			short ucRetry = 4;
+			short ucRetry = MAX_RETRIES;
 			int indx = 1;
 
 			while (ucRetry-- > 0)
@@ -184,7 +184,7 @@ namespace MeldaVan.ValneLio
 					Thread.Sleep(100);
 
 					// read the value of the target status byte
-					pucReply[0] = (byte)'#';
+					pucReply[0] = (byte)FlashCommand.COMMAND_GET_STATUS;
 					if (SendPacket(pucReply, 1, true) == ERROR)
 					{
 						throw new Exception("Failed to get device status.");
@@ -196,7 +196,7 @@ namespace MeldaVan.ValneLio
 					}
 
 					// response should be 0x40
-					if (pucReply[0] != (byte)0x40)
+					if (pucReply[0] != (byte)FlashCommand.COMMAND_RET_SUCCESS)
 					{
 						throw new Exception(string.Format("Failed to get download command Return Code: {0:X2}", pucReply[0]));
 					}
@@ -223,7 +223,7 @@ namespace MeldaVan.ValneLio
 		/// </summary>
 		public void Download(uint startAddr, int length)
 		{
-			g_ucBuffer[0] = (byte)'!';
+			g_ucBuffer[0] = (byte)FlashCommand.COMMAND_DOWNLOAD;
 			g_ucBuffer[1] = (byte)((startAddr >> 24) & 0xff);
 			g_ucBuffer[2] = (byte)((startAddr >> 16) & 0xff);
 			g_ucBuffer[3] = (byte)((startAddr >> 8) & 0xff);
@@ -238,20 +238,14 @@ namespace MeldaVan.ValneLio
  
 		private int AckPacket()
 		{
-			byte[] pucBuffer = new byte[1];
-
-			pucBuffer[0] = 0xCC;
-			_Session.Write(pucBuffer[0]);
+			_Session.Write((byte)FlashCommand.COMMAND_ACK);
 			
 			return 1;
 		}
 
 		private int NakPacket()
 		{
-			byte[] pucBuffer = new byte[1];
-
-			pucBuffer[0] = 0x33;
-			_Session.Write(pucBuffer[0]);
+			_Session.Write((byte)FlashCommand.COMMAND_NAK);
 			
 			return 1;
 		}
@@ -259,7 +253,7 @@ namespace MeldaVan.ValneLio
         protected byte GetStatus()
         {
             byte[] buffer = new byte[1];
-            buffer[0] = (byte)'#';
+            buffer[0] = (byte)FlashCommand.COMMAND_GET_STATUS;
 
             if (SendPacket(buffer, 1, true) == ERROR)
             {
@@ -323,7 +317,7 @@ namespace MeldaVan.ValneLio
 
 			// read the DATA fields
 			size -= 3;
-			if (_Session.ReceiveData(buffer, (int)size, 2000.0) != size)
+			if (_Session.ReceiveData(buffer, size, 2000.0) != size)
 			{
 				return ERROR;
 			}
@@ -388,7 +382,7 @@ namespace MeldaVan.ValneLio
 			}
 
 			// receive the ACK/NAK from the C161
-			short retry = 4;
+			short retry = MAX_RETRIES;
 			do
 			{
 				_Session.ReceiveData(reply, 1, 2000.0);
@@ -400,7 +394,7 @@ namespace MeldaVan.ValneLio
 			while (retry-- > 0);
 
 			// check packet
-			if (reply[0] != 0xCC)
+			if (reply[0] != (byte)FlashCommand.COMMAND_ACK)
 			{
 				// NAK - CkS error
 				return (ERROR);
@@ -453,7 +447,7 @@ namespace MeldaVan.ValneLio
                     g_ucBuffer[j + 1] = buffer[indx + j];
                 }
 
-                g_ucBuffer[0] = (byte)'$';
+                g_ucBuffer[0] = (byte)FlashCommand.COMMAND_SEND_DATA;
                 SendCommand(g_ucBuffer, PAGE_SIZE + 1);
             }
         }
@@ -499,13 +493,13 @@ namespace MeldaVan.ValneLio
 
 		public void Ping()
 		{
-			g_ucBuffer[0] = (byte)' ';
+			g_ucBuffer[0] = (byte)FlashCommand.COMMAND_PING;
 			SendCommand(g_ucBuffer, 1);
 		}
 
 		public void Reset()
 		{
-			g_ucBuffer[0] = (byte)'%';
+			g_ucBuffer[0] = (byte)FlashCommand.COMMAND_RESET;
 			SendCommand(g_ucBuffer, 1);
 		}
 		
@@ -515,7 +509,6 @@ namespace MeldaVan.ValneLio
 		/// </summary>
 		public override void UpgradeDeviceThread()
 		{
-			string test;
 			double percentDone = 0.0;
 			bool retry = false;
 
@@ -529,8 +522,8 @@ namespace MeldaVan.ValneLio
 
 				_ShowProgress(this, percentDone += 10.0, "Sending upgrade command", string.Empty);
 
-				short _retry = 4;
-				while (_retry-- > 0 )
+				short attemptsLeft = MAX_RETRIES;
+				while (attemptsLeft-- > 0 )
 				{
 					if (!_UpgradeRunning)
 					{
@@ -541,8 +534,7 @@ namespace MeldaVan.ValneLio
 					try
 					{
 						retry = true;
-						test = "Negotiating with device.";
-						_ShowProgress(this, percentDone += 10.0, test, string.Empty);
+						_ShowProgress(this, percentDone += 10.0, "Negotiating with device.", string.Empty);
 
 						// let's see if we can get some sort of response out of it.
 						string strResponse = _Session.Query(UPDATE_CMD_STR, 2000.0);
@@ -617,7 +609,7 @@ namespace MeldaVan.ValneLio
 						g_ucBuffer[j + 1] = sRcd.Data[j];
 					}
 
-					g_ucBuffer[0] = (byte)'$';
+					g_ucBuffer[0] = (byte)FlashCommand.COMMAND_SEND_DATA;
 					SendCommand(g_ucBuffer, PAGE_SIZE + 1);
                 }
 
@@ -641,7 +633,7 @@ namespace MeldaVan.ValneLio
 					{
 						if (!_UpgradeRunning) break;
 
-						_ShowProgress(this, i, string.Format(@"Flashing the device. Please wait.", Array.Empty<object>()), string.Empty);
+						_ShowProgress(this, i, "Flashing the device. Please wait.", string.Empty);
 						Thread.Sleep(150);
 					}
                 }

@@ -222,7 +222,6 @@ namespace MeldaVan.ValneLio
         public uint PollAvailability(uint timeout)
         {
             DateTime start;
-            uint status;
 
             try
             {
@@ -233,9 +232,7 @@ namespace MeldaVan.ValneLio
                     //  we'll put it in a try/catch block, and just ignore any exceptions.
                     try
                     {
-                        status = MBVFirmwareGetStatus();
-
-                        return status;
+                        return MBVFirmwareGetStatus();
                     }
                     catch (ThreadAbortException)
                     { throw; }
@@ -430,9 +427,7 @@ namespace MeldaVan.ValneLio
         {
             try
             {
-                byte[] bytes = _TextEncoding.GetBytes(str);
-
-                return SendBufferWithAck(bytes);
+                return SendBufferWithAck(_TextEncoding.GetBytes(str));
             }
             catch (Exception err)
             {
@@ -501,8 +496,8 @@ namespace MeldaVan.ValneLio
         {
             UInt32 encoded = 0;
             int count = 0;
-            int index1 = 1;
-            int index2 = 0;
+            int inIndex = 1;
+            int outIndex = 0;
             int length = inBuffer.Length;
 
             outBuffer = new byte[length];
@@ -512,7 +507,7 @@ namespace MeldaVan.ValneLio
                 // Character 0 is the response code, so decoding starts at index 1 and stops at the
                 // first zero byte. Each group of four characters carries 6 bits apiece and
                 // produces three bytes.
-                for (; inBuffer[index1] != 0; index1++, count++)
+                for (; inBuffer[inIndex] != 0; inIndex++, count++)
                 {
                     switch (count)
                     {
@@ -520,24 +515,24 @@ namespace MeldaVan.ValneLio
                             // A trailing group that stops after one, two or three characters still
                             // emits the bytes already completed, so the return value can be
                             // smaller than a multiple of three.
-                            encoded = DecodeByte(inBuffer[index1]);
+                            encoded = DecodeByte(inBuffer[inIndex]);
                             break;
 
                         case 1:
-                            encoded |= (DecodeByte(inBuffer[index1]) << 6);
-                            outBuffer[index2++] = (byte)(encoded & 0xFF);
+                            encoded |= (DecodeByte(inBuffer[inIndex]) << 6);
+                            outBuffer[outIndex++] = (byte)(encoded & 0xFF);
                             encoded >>= 8;
                             break;
 
                         case 2:
-                            encoded |= (DecodeByte(inBuffer[index1]) << 4);
-                            outBuffer[index2++] = (byte)(encoded & 0xFF);
+                            encoded |= (DecodeByte(inBuffer[inIndex]) << 4);
+                            outBuffer[outIndex++] = (byte)(encoded & 0xFF);
                             encoded >>= 8;
                             break;
 
                         case 3:
-                            encoded |= (DecodeByte(inBuffer[index1]) << 2);
-                            outBuffer[index2++] = (byte)(encoded & 0xFF);
+                            encoded |= (DecodeByte(inBuffer[inIndex]) << 2);
+                            outBuffer[outIndex++] = (byte)(encoded & 0xFF);
                             count = -1;
                             break;
 
@@ -546,7 +541,7 @@ namespace MeldaVan.ValneLio
                     }
                 }
                 
-                return index2;
+                return outIndex;
             }
             catch (Exception err)
             {
@@ -625,7 +620,7 @@ namespace MeldaVan.ValneLio
         protected int EncodeBuffer(byte[] buffer, int index, byte[] inBuffer)
         {
             ushort encoded = 0;
-            int bitCount = 0;
+            int step = 0;
             int inCount = inBuffer.Length;
             int inIndex = 0;
 
@@ -636,7 +631,7 @@ namespace MeldaVan.ValneLio
                 // over.
                 while (inCount > 0)
                 {
-                    switch (bitCount)
+                    switch (step)
                     {
                         case 0:
                             encoded = inBuffer[inIndex++];
@@ -654,7 +649,7 @@ namespace MeldaVan.ValneLio
                             break;
 
                         case 3:
-                            bitCount = -1;
+                            step = -1;
                             break;
                     }
 
@@ -662,12 +657,12 @@ namespace MeldaVan.ValneLio
                     index++;
                     encoded >>= 6;
 
-                    bitCount++;
+                    step++;
                 }
 
                 // Emits the leftover bits of a last group that is not complete, so 1 byte becomes
                 // 2 characters and 2 bytes become 3.
-                if (bitCount > 0)
+                if (step > 0)
                 {
                     buffer[index] = (byte)rcodes[encoded & 0x3F];
                     index++;
@@ -737,9 +732,7 @@ namespace MeldaVan.ValneLio
                         // reply to this command.
                         _Session.Flush();
 
-                        string strBuffer = Encoding.ASCII.GetString(buffer, 0, length);
-
-                        _Session.Write(strBuffer);
+                        _Session.Write(Encoding.ASCII.GetString(buffer, 0, length));
                         int returnBuffLength = GetEncodedLength(retLength);
                         returnBuffLength += 1;
                         // LAN reads exactly the encoded reply length plus one byte. Other ports
@@ -790,15 +783,15 @@ namespace MeldaVan.ValneLio
         int GetEncodedLength(int decodedLength)
         {
             int count = decodedLength / 3;
-            int temp = decodedLength % 3;
-            if (temp != 0)
+            int remainder = decodedLength % 3;
+            if (remainder != 0)
             {
-                temp += 1;
+                remainder += 1;
             }
             // Encoded length for n payload bytes: four characters per full group of three, plus
             // one extra character for any remainder of one or two bytes, plus one for the leading
             // response code. For 4 bytes: 4*1 + (1+1) + 1 = 7; for 128 bytes: 4*42 + 3 + 1 = 172.
-            return (4 * count) + temp + 1;
+            return (4 * count) + remainder + 1;
         }
         
 
@@ -1292,7 +1285,7 @@ namespace MeldaVan.ValneLio
                     // MBC will respond with "T". 
                     for (int i = 0; i < 5; i++)
                     {
-                        Int32 nackValue = SendCommand(RUN_FIRMWARE, null, 0, out buffer, out bufferLength, 15000);
+                        SendCommand(RUN_FIRMWARE, null, 0, out buffer, out bufferLength, 15000);
                         // Each attempt waits 8 s before polling, so five attempts can take well
                         // over a minute.
                         Thread.Sleep(8000);
