@@ -74,7 +74,7 @@ namespace MeldaVan.ValneLio
                 Version = string.Format("Version {0}.{1} Rev. {2}", ver.Major, ver.Minor, ver.Revision);
                 Title = string.Format("{0} {1}", Name, Version);
 
-                bool mutexAllowed = false;
+                bool mutexCreated = false;
                 try
                 {
                     // If the named mutex already exists, another instance is running and this one
@@ -102,7 +102,7 @@ namespace MeldaVan.ValneLio
 
                     // Only the first instance gets here; it owns the mutex and runs the pipe
                     // server that receives arguments from later launches.
-                    _ApplicationMutex = new Mutex(true, mutexName, out mutexAllowed, mutexSecurity);
+                    _ApplicationMutex = new Mutex(true, mutexName, out mutexCreated, mutexSecurity);
 
                     Running = true;
                     PipeServer.CreatePipe();

@@ -27,8 +27,8 @@ namespace MeldaVan.ValneLio
         /// </summary>
         private const String _LoadErrorMsg = "It was not possible to load \"{0}\".\nPlease make sure that it is a well formed .FSHW file.";
 
-        private const String _LogFileFilter = "Flash Files (*.FSHW)|*.FSHW|All files (*.*)|*.*";
-        private const String _LogFileTitle = "PRIVALIN-Garriza Flash File Selection";
+        private const String _FlashFileFilter = "Flash Files (*.FSHW)|*.FSHW|All files (*.*)|*.*";
+        private const String _FlashFileTitle = "PRIVALIN-Garriza Flash File Selection";
         /// <summary>
         /// Text of the last link dropped on the list, read back when a hyperlink asks to navigate.
         /// </summary>
@@ -108,8 +108,8 @@ namespace MeldaVan.ValneLio
 
             RoutedCommand DoDeleteFileCommand = new RoutedCommand();
             // Remove File has two shortcuts, Ctrl+X and Delete.
-            KeyBinding DoDeleteFileCommand1 = new KeyBinding(DoDeleteFileCommand, Key.X, ModifierKeys.Control);
-            this.InputBindings.Add(DoDeleteFileCommand1);
+            KeyBinding DoDeleteFileCtrlXKB = new KeyBinding(DoDeleteFileCommand, Key.X, ModifierKeys.Control);
+            this.InputBindings.Add(DoDeleteFileCtrlXKB);
             KeyBinding DoDeleteFileCommandKB = new KeyBinding(DoDeleteFileCommand, Key.Delete, ModifierKeys.None);
             this.InputBindings.Add(DoDeleteFileCommandKB);
             this.CommandBindings.Add(
@@ -331,8 +331,8 @@ namespace MeldaVan.ValneLio
                 OpenFileDialog dlg = new OpenFileDialog();
 
                 dlg.DefaultExt = ".FSHW";
-                dlg.Title = _LogFileTitle;
-                dlg.Filter = _LogFileFilter;
+                dlg.Title = _FlashFileTitle;
+                dlg.Filter = _FlashFileFilter;
                 dlg.CheckFileExists = true;
                 dlg.CheckPathExists = true;
                 // Several files can be chosen at once. They are added in order, and the first one
@@ -598,8 +598,7 @@ namespace MeldaVan.ValneLio
 
         private void HandleRequestNavigate(object sender, RoutedEventArgs e)
         {
-            ProcessStartInfo sInfo = new ProcessStartInfo(_FlashURI);
-            Process.Start(sInfo);
+            Process.Start(new ProcessStartInfo(_FlashURI));
             e.Handled = true;
         }
 
@@ -655,8 +654,7 @@ namespace MeldaVan.ValneLio
                 Uri myUri = new Uri(uriLink);
 
                 String fileName = myUri.Segments[2];
-                String path = AppConfig.DataPath;
-                _FlashFilePath = System.IO.Path.Combine(path, fileName);
+                _FlashFilePath = System.IO.Path.Combine(AppConfig.DataPath, fileName);
 
                 WebClient myWebClient = new WebClient();
                 myWebClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgress);
@@ -748,23 +746,23 @@ namespace MeldaVan.ValneLio
 
                     // DataPath is joined by plain concatenation, so it must already end with a
                     // path separator.
-                    String CurrentFileName = AppConfig.DataPath + Path.GetFileName(fileName.ToString());
+                    String droppedFileName = AppConfig.DataPath + Path.GetFileName(fileName.ToString());
 
                     MemoryStream contentStream = (MemoryStream)e.Data.GetData("FileContents", true);
                     byte[] contentBytes = new byte[contentStream.Length];
                     contentStream.Position = 0;
                     contentStream.Read(contentBytes, 0, (int)contentStream.Length);
-                    using (FileStream outStream = new FileStream(CurrentFileName, FileMode.Create))
+                    using (FileStream outStream = new FileStream(droppedFileName, FileMode.Create))
                     {
                         outStream.Write(contentBytes, 0, contentBytes.Length);
                     }
 
                     // Dropped content is always written to disk first, but only a name containing
                     // .FSHW is added to the list.
-                    if ((new FileInfo(CurrentFileName)).Exists && CurrentFileName.ToUpper().Contains(".FSHW")
-                        && (AppConfig.AddFile(CurrentFileName) < 0))
+                    if ((new FileInfo(droppedFileName)).Exists && droppedFileName.ToUpper().Contains(".FSHW")
+                        && (AppConfig.AddFile(droppedFileName) < 0))
                     {
-                        throw new Exception(String.Format(_LoadErrorMsg, CurrentFileName));
+                        throw new Exception(String.Format(_LoadErrorMsg, droppedFileName));
                     }
                 }
 
