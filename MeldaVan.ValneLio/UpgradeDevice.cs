@@ -252,7 +252,7 @@ namespace MeldaVan.ValneLio
                     uint val = uint.Parse(line.Substring(i, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                     RetVal += val;
                 }
-                RetVal = (~RetVal) & ((uint)0xFF);
+                RetVal = (~RetVal) & 0xFF;
             }
             catch
             {

@@ -281,14 +281,14 @@ namespace MeldaVan.ValneLio
             // The retransmit count is declared outside the module loop, so it carries over from
             // one module to the next; the checksum starts again for each module.
             DeviceID = String.Empty;
-            foreach (DeviceInfo di in ModulesPresent)
+            foreach (DeviceInfo module in ModulesPresent)
             {
-                if (!di.Selected) continue;   // only the modules ticked in the module list
+                if (!module.Selected) continue;   // only the modules ticked in the module list
                 uint checkSum = UPGRADE_CHECKSUM_FEED;
                 // Upgrade each module that is registered
                 try
                 {
-                    String modulePrefix = string.Format("MOD{0}:", di.Index);
+                    String modulePrefix = string.Format("MOD{0}:", module.Index);
                     String modulePrefixWithQuery = modulePrefix + "#S?\n";
                     int recordIndex = 0;
                     _UpgradeRunning = true;
@@ -336,8 +336,7 @@ namespace MeldaVan.ValneLio
                         {
                             Thread.Sleep(50);
                             // Send the record to the device
-                            string cmd = string.Format("{0}{1}", modulePrefix, code);
-                            response = _Session.Query(cmd, 2000);
+                            response = _Session.Query(string.Format("{0}{1}", modulePrefix, code), 2000);
                             if (response.Contains("OK"))
                                 break;
                             else
@@ -346,12 +345,12 @@ namespace MeldaVan.ValneLio
                                 Console.Beep();
                             }
                             retries++;
-                        } while (retries != 3);
-                        if (retries == 3)
+                        } while (retries != UPGRADE_MAX_RETRIES);
+                        if (retries == UPGRADE_MAX_RETRIES)
                             throw new Exception(response);
 
                         // For example, record 150 of 600 gives 25.0%.
-                        float percentComplete = ((float)recordIndex / (float)recordList.Count) * 100;
+                        float percentComplete = ((float)recordIndex / recordList.Count) * 100;
                         String message = String.Empty;
                         if (retransmits > 0)
                             message = String.Format("({0:F1}%) {1} Retransmissions", percentComplete, retransmits);
@@ -359,7 +358,7 @@ namespace MeldaVan.ValneLio
                             message = String.Format("({0:F1}%)", percentComplete);
 
                         _ShowProgress(this, (int)percentComplete,
-                            String.Format("Transferring record {0:d4} of {1:d4} to module {2}", recordIndex, recordList.Count, di.Index), message);
+                            String.Format("Transferring record {0:d4} of {1:d4} to module {2}", recordIndex, recordList.Count, module.Index), message);
                     }
                     if (_UpgradeRunning)
                     {

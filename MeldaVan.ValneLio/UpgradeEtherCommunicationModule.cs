@@ -192,7 +192,7 @@ namespace MeldaVan.ValneLio
         /// <summary>
         /// Sums hex byte pairs from index onward and returns the one's complement of the low byte.
         /// For example, "0102" sums to 3, giving 0xFC. An odd-length tail or a non-hex pair throws
-        /// inside the try, so the sum built up to that point is still complemented.
+        /// inside the try, and the sum built up to that point is returned uncomplemented.
         /// </summary>
         protected override uint CheckSum(string line, int index)
         {
@@ -288,7 +288,7 @@ namespace MeldaVan.ValneLio
 
                     for (int i = 0; i < record.Data.Length; ++i)
                     {
-                        byte val = (byte)record.Data[i];
+                        byte val = record.Data[i];
                         command += string.Format("{0:X2}", val);
                         checksum += val;
                     }
@@ -297,7 +297,7 @@ namespace MeldaVan.ValneLio
                     uint sum = CheckSum(command, 0);
                     command = "&S3" + command + string.Format("{0:X2}\n", sum);
 
-                    int timeouts = 0;
+                    int failures = 0;
                     while (_UpgradeRunning)
                     {
                         // Query may throw on timeout. That exception leaves the retry loop and
@@ -313,7 +313,7 @@ namespace MeldaVan.ValneLio
                         ++retransmissions;
                         // A record gets three attempts before the upgrade fails. retransmissions
                         // keeps a cumulative count across all records, for display.
-                        if (++timeouts >= 3)
+                        if (++failures >= UPGRADE_MAX_RETRIES)
                         {
                             throw new Exception(string.Format("Bootloader error 002 - {0}", s));
                         }

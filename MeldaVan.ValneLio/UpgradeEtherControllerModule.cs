@@ -274,7 +274,7 @@ namespace MeldaVan.ValneLio
                     command = string.Format("{0:X2}{1:X8}", 32 + 5, record.Address);
                     for (int i = 0; i < record.Data.Length; ++i)
                     {
-                        byte val = (byte)record.Data[i];
+                        byte val = record.Data[i];
                         command += string.Format("{0:X2}", val);
                         checksum += val;
                     }
@@ -282,17 +282,17 @@ namespace MeldaVan.ValneLio
                     uint sum = CheckSum(command, 0) & 0xff;
                     command = "!#S3" + command + string.Format("{0:X2}\n", sum);
 
-                    int timeouts = 0;
-                    // timeouts is incremented in the loop test, so the check inside sees 1..3 and
+                    int attempts = 0;
+                    // attempts is incremented in the loop test, so the check inside sees 1..3 and
                     // the third "ERROR" throws. Any non-ERROR reply breaks out at once.
-                    while (timeouts++ < 3)
+                    while (attempts++ < UPGRADE_MAX_RETRIES)
                     {
                         s = _Session.Query(command, 2000);
                         if (s.Contains("ERROR"))
                         {
                             retransmissions++;
                             Console.Beep();
-                            if (timeouts >= 3)
+                            if (attempts >= UPGRADE_MAX_RETRIES)
                             {
                                 throw new Exception(s);
                             }
@@ -329,7 +329,7 @@ namespace MeldaVan.ValneLio
                         }
                     }
 
-                    percent = ((float)count / (float)slist.Count) * 100;
+                    percent = ((float)count / slist.Count) * 100;
                     sMessage = string.Empty;
                     if (retransmissions > 0)
                     {
@@ -380,13 +380,13 @@ namespace MeldaVan.ValneLio
                     GetDeviceFirmwareVersion(out device_firmware_version);
 
                     // Make sure the new firmware is present.
-                    string mobo = _Session.Query("!*IDN?\n", 1000).Trim();
+                    string identity = _Session.Query("!*IDN?\n", 1000).Trim();
                     // Success means the running version is exactly equal to the file version,
                     // compared as doubles. A failed version read gives 0 and is reported as an
                     // error.
                     if (App.FlashFile.FirmwareVersion == device_firmware_version)
                     {
-                        s = string.Format("Upgrade Complete: {0}", mobo.Trim());
+                        s = string.Format("Upgrade Complete: {0}", identity.Trim());
                         AppConfig.LogEntry(s);
                         _DeviceUpgradeState(this, TaskState.COMMAND_COMPLETE, s, string.Empty);
                     }
