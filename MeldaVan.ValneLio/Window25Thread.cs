@@ -157,17 +157,17 @@ namespace MeldaVan.ValneLio
 
         public override bool GetDeviceFirmwareVersion(out double installedVersion)
         {
-            string nav = null;
+            string deviceId = null;
             installedVersion = 0;
 
             try
             {
-                nav = GetDeviceID().Trim();
+                deviceId = GetDeviceID().Trim();
 
-                int i = nav.LastIndexOf(",");
+                int i = deviceId.LastIndexOf(",");
                 if (i > 0)
                 {
-                    string strVersion = nav.Substring(i + 1);
+                    string strVersion = deviceId.Substring(i + 1);
 
                     // A "FW" prefix is removed by skipping two characters, so "FW1.25" parses as
                     // 1.25. This assumes the prefix sits at the very start of the field.
@@ -245,9 +245,9 @@ namespace MeldaVan.ValneLio
         public override void UpgradeDeviceThread()
         {
             float percent = 0;
-            string status, command, response, data;
+            string status, response, data;
             int error = 0, j;
-            int byteCount = 0;
+            int count = 0;
             List<SRecord> recordList = null;
 
             // The checksum starts at UPGRADE_CHECKSUM_FEED and adds up every data byte across all
@@ -258,7 +258,7 @@ namespace MeldaVan.ValneLio
 
             try
             {
-                byteCount = 0;
+                count = 0;
                 _UpgradeRunning = true;
 
                 // Paging into 32-byte records matches the RecordCount * 32 length sent in the S0
@@ -285,7 +285,7 @@ namespace MeldaVan.ValneLio
 
                         status = string.Format("Negotiating with module {0}...Please wait", module.Node);
 
-                        byteCount = 0;
+                        count = 0;
 
                         // This waits up to about 6 s in 100 ms steps for the first reply byte. The
                         // displayed figure is the percent of that wait, so 3000 ms shows as "(50.0%)".
@@ -293,11 +293,11 @@ namespace MeldaVan.ValneLio
                         {
                             Thread.Sleep(100);
 
-                            byteCount += 100;
+                            count += 100;
 
-                            _ShowProgress(this, (int)percent, status, string.Format("({0:F1}%)", byteCount * 100.0 / 6000.0));
+                            _ShowProgress(this, (int)percent, status, string.Format("({0:F1}%)", count * 100.0 / 6000.0));
 
-                            if (byteCount > 6000)
+                            if (count > 6000)
                             {
                                 throw new Exception("Bootloader error 000 - Negotiating with device timeout");
                             }
@@ -315,7 +315,7 @@ namespace MeldaVan.ValneLio
                     }
                 }
 
-                byteCount = 0;
+                count = 0;
 
                 foreach (SRecord record in recordList)
                 {
@@ -338,8 +338,8 @@ namespace MeldaVan.ValneLio
                     uint calculatedChecksum = CheckSum(data, 0) & 0xFF;
                     data += string.Format("{0:X2}\n", calculatedChecksum);
 
-                    // byteCount now counts records, not bytes, and drives the progress bar.
-                    byteCount++;
+                    // count now counts records, not milliseconds, and drives the progress bar.
+                    count++;
                     // Each record goes to every selected module before the next record is sent, so
                     // all modules are flashed in lockstep.
                     foreach (TemperatureModule module in ModuleList)
@@ -370,8 +370,8 @@ namespace MeldaVan.ValneLio
                                 j++;
                             }
 
-                            percent = (float)byteCount / recordList.Count * 100.0f;
-                            status = string.Format("Module {0} - Transferring record {1:d4} of {2:d4}", module.Node, byteCount, recordList.Count);
+                            percent = (float)count / recordList.Count * 100.0f;
+                            status = string.Format("Module {0} - Transferring record {1:d4} of {2:d4}", module.Node, count, recordList.Count);
                             _ShowProgress(this, (int)percent, status, string.Format("({0:F1}%)", percent));
 
                             Thread.Sleep(1);
