@@ -18,8 +18,7 @@ namespace MeldaVan.ValneLio
             : base()
         {
             // Always throws, so this module must be built with an owner and its delegates.
-            Exception ex = new Exception("UpgradeDualHeadPositionerEther()");
-            throw ex;
+            throw new Exception("UpgradeDualHeadPositionerEther()");
         }
 
         public UpgradeDualHeadPositionerEther(

@@ -7,7 +7,7 @@ namespace MeldaVan.ValneLio
 		public UpgradeLTECustomTrigger(UpgradePage owner, ShowProgressDelegate showProgress, DoneUpgradeDelegate doneUpgrading)
 			: base(owner, showProgress, doneUpgrading)
 		{
-			// OnLoad runs again after base construction with this DeviceName in place.
+			// OnLoad runs after base construction with this DeviceName in place.
 			DeviceName = "Signal Gating Module - 01";
 			OnLoad();
 		}

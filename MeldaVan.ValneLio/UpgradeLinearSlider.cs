@@ -15,7 +15,7 @@ namespace MeldaVan.ValneLio
 		public UpgradeLinearSlider(UpgradePage owner, ShowProgressDelegate showProgress, DoneUpgradeDelegate doneUpgrading)
 			: base(owner, showProgress, doneUpgrading)
 		{
-			// OnLoad runs again after the base constructor so that it sees this DeviceName.
+			// OnLoad runs after the base constructor so that it sees this DeviceName.
 			DeviceName = "Linear Slide Positioner";
 			OnLoad();
 		}
